@@ -8,7 +8,7 @@ using Ldcommon;
 
 namespace commonsegregaton
 {
-    public class commonexseg : BllDisposable
+    public partial class commonexseg : BllDisposable
     {
         public string commonsegragationexport(ldclasslibrary loLdcommon, string tcFilepath, string tcFilename)
         {

@@ -295,5 +295,49 @@ namespace commonsegregaton
                 }
             }
         }
+
+        /// <summary>
+        /// Writes one product group's client fund records to that group's pipe file for the transaction date
+        /// (a header of the column names, then a line a record) and adds the file's path to tblResult.
+        /// Runs on its own thread beside the other groups, so it does not touch the connection.
+        /// </summary>
+        private void Fm(DataTable tblData, DataTable tblResult, DateTime tdTransactiondate, Ldcommon.ldclasslibrary loLdcommon, string tcFilepath, int tnTimebasedsegreagation)
+        {
+            StreamWriter loFile = null;
+            try
+            {
+                string lcFolder = tcFilepath.Trim() == "" ? Path.GetTempPath() : tcFilepath.Trim();
+                string lcFilename = Path.Combine(lcFolder, Convert.ToString(tblData.Rows[0]["PARENTCODE"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + ".txt");
+                string[] laFields = new string[tblData.Columns.Count];
+                for (int i = 0; i <= tblData.Columns.Count - 1; i++)
+                {
+                    laFields[i] = tblData.Columns[i].ColumnName;
+                }
+                loFile = new StreamWriter(lcFilename);
+                loFile.WriteLine(string.Join("|", laFields));
+                foreach (DataRow loRecord in tblData.Rows)
+                {
+                    for (int i = 0; i <= tblData.Columns.Count - 1; i++)
+                    {
+                        laFields[i] = Convert.ToString(loRecord[i]).Trim();
+                    }
+                    loFile.WriteLine(string.Join("|", laFields));
+                }
+                loFile.Close();
+                loFile = null;
+                DataRow loResult = tblResult.NewRow();
+                loResult[0] = lcFilename;
+                tblResult.Rows.Add(loResult);
+            }
+            catch (Exception ex)
+            {
+                loLdcommon.gcErrormessage = "Error while Exporting '" + ex.Message + Environment.NewLine + "' in " + MethodBase.GetCurrentMethod().Name + "+" + Thread.CurrentThread.Name;
+                if (loFile != null)
+                {
+                    loFile.Close();
+                }
+                loLdcommon.WriteToErrorLog("Fm", ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid + loLdcommon.gcLoginipaddress, string.Empty);
+            }
+        }
     }
 }

@@ -1,6 +1,6 @@
 namespace commonsegregaton
 {
-    public class commonexseg : BLL.BllDisposable
+    public partial class commonexseg : BLL.BllDisposable
     {
         public string bodepiexport(Ldcommon.ldclasslibrary loLdcommon, string tcFilepath, string tcFilename)
         {

@@ -9,7 +9,7 @@ using Ldcommon;
 
 namespace commonsegregaton
 {
-    public class commonexseg : BLL.BllDisposable
+    public partial class commonexseg : BLL.BllDisposable
     {
         public void Nclfundexport(DateTime tdTransactiondate, ldclasslibrary loLdcommon, DataTable tblNcldetails, string tcFilepath, ref DataTable tblNclFilename, ref int tnPercentage, int tnTimebasedsegreagation)
         {

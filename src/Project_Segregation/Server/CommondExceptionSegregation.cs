@@ -10,7 +10,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace commonsegregaton
 {
-    public class commonexseg : BllDisposable
+    public partial class commonexseg : BllDisposable
     {
         public DataTable CommonSegregationshortreporting(DateTime tdTransactiondate, ldclasslibrary loLdcommon, int tnIntradayshortage, string tcCmccode)
         {

@@ -10,7 +10,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace commonsegregaton
 {
-    public class commonexseg: BllDisposable
+    public partial class commonexseg: BllDisposable
     {
         public Boolean bod_Segregationexport(DateTime tdTransactiondate, ldclasslibrary loLdcommon, string tcFilepath, string tcFilename, out DataTable tblExportfile)
         {

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace commonsegregaton
 {
-    public class commonexseg:BLL.BllDisposable
+    public partial class commonexseg:BLL.BllDisposable
     {
         public string Collateralallocationsave(string tcXmlFileName, DateTime tdTransactiondate, Ldcommon.ldclasslibrary loLdcommon, int tnAngleselection)
         {

@@ -9,7 +9,7 @@ namespace commonsegregaton {
     using System.Text.RegularExpressions;
 
 
-    public class commonexseg : BLL.BllDisposable
+    public partial class commonexseg : BLL.BllDisposable
     {
         public bool Segregationexport(DateTime tdTransactiondate, ldclasslibrary loLdcommon, string tcFilepath, string tcFilename, out DataTable tblExportfile)
         {

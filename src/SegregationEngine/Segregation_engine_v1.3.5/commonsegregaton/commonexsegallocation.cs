@@ -4,14 +4,13 @@ using System.Data;
 using System.IO;
 using BLL;
 using System.Net.Mail;
-using Segregation.masterfiles;
 using Ldcommon;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
 using System.Reflection;
 namespace commonsegregaton
 {
-    public class commonexseg : BllDisposable
+    public partial class commonexseg : BllDisposable
     {
 
         public bool Intraday_Allocationexport(DateTime tdTransactiondate, ldclasslibrary loLdcommon,string tcFilepath, string tcFilename,out DataTable tblExportfile)

@@ -1,6 +1,5 @@
 using BLL;
 using Oracle.ManagedDataAccess.Client;
-using StockTransferDetail.Model.Entity;
 namespace commonsegregaton
 {
     public partial class commonexseg: BllDisposable
