@@ -138,7 +138,7 @@ namespace commonsegregaton
                     lcSqlcmd += "AND  B.Y_DT_TRANSACTION_DATE = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
                     lcSqlcmd += "A.TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND A.Y_DT_TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
-                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO, -1,'NA',CM_CODE,NVL(BEN_CODE,' ')";
+                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,B.TRANSACTION_NO, -1,'NA',CM_CODE,NVL(BEN_CODE,' ')";
                     lcSqlcmd += "HAVING ABS(SUM(DECODE(B.TRANSACTION_TYPE,'PL',NVL(PLEDGEQTY,0)-NVL(PLEDGEINVOKEQTY,0),'RP',NVL(UNPLEDGEQTY,0)-NVL(RELEASEINVOKEQTY,0), 0)*FACTOR))> 0 ";
                     lcSqlcmd += "UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,0 AS TRANSACTION_NO, -1 AS SETTLEMENT_NO,'NA' AS SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS MEMBERCODE,";
@@ -179,7 +179,7 @@ namespace commonsegregaton
                     lcSqlcmd += "AND  B.Y_DT_TRANSACTION_DATE = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
                     lcSqlcmd += "A.TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND A.Y_DT_TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
-                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO, -2,'NA',CM_CODE,NVL(BEN_CODE,' ')";
+                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,B.TRANSACTION_NO, -2,'NA',CM_CODE,NVL(BEN_CODE,' ')";
                     lcSqlcmd += "HAVING ABS(SUM(DECODE(B.TRANSACTION_TYPE,'PL',NVL(PLEDGEQTY,0)-NVL(PLEDGEINVOKEQTY,0),'RP',NVL(UNPLEDGEQTY,0)-NVL(RELEASEINVOKEQTY,0), 0)*FACTOR))> 0 ";
                     lcSqlcmd += "UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,0 AS TRANSACTION_NO, -2 AS SETTLEMENT_NO,'NA' AS SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS MEMBERCODE,";
@@ -214,7 +214,7 @@ namespace commonsegregaton
                     lcSqlcmd += "AND  B.Y_DT_TRANSACTION_DATE = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
                     lcSqlcmd += "A.TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND A.Y_DT_TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
-                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO, -3,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
+                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,B.TRANSACTION_NO, -3,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
                     lcSqlcmd += "HAVING ABS(SUM(DECODE(B.TRANSACTION_TYPE,'PL',NVL(PLEDGEQTY,0)-NVL(PLEDGEINVOKEQTY,0),'RP',NVL(UNPLEDGEQTY,0)-NVL(RELEASEINVOKEQTY,0), 0)*FACTOR))> 0 ";
                     lcSqlcmd += "UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,0 AS TRANSACTION_NO, -3 AS SETTLEMENT_NO,'NA' AS SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS MEMBERCODE,";
@@ -254,7 +254,7 @@ namespace commonsegregaton
                     lcSqlcmd += "A.TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND A.Y_DT_TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND CM_CODE = :CMCODE ";
-                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO, -4,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
+                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,B.TRANSACTION_NO, -4,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
                     lcSqlcmd += "HAVING ABS(SUM(DECODE(B.TRANSACTION_TYPE,'PL',NVL(PLEDGEQTY,0)-NVL(PLEDGEINVOKEQTY,0),'RP',NVL(UNPLEDGEQTY,0)-NVL(RELEASEINVOKEQTY,0), 0)*FACTOR))> 0 ";
                     lcSqlcmd += "UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,0 AS TRANSACTION_NO, -4 AS SETTLEMENT_NO,'NA' AS SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS MEMBERCODE,";
@@ -295,7 +295,7 @@ namespace commonsegregaton
                     lcSqlcmd += "A.TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND A.Y_DT_TRANSACTION_DATE   = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND CM_CODE = :CMCODE ";
-                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO, -5,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
+                    lcSqlcmd = lcSqlcmd + "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,B.TRANSACTION_NO, -5,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
                     lcSqlcmd += "HAVING ABS(SUM(DECODE(B.TRANSACTION_TYPE,'PL',NVL(PLEDGEQTY,0)-NVL(PLEDGEINVOKEQTY,0),'RP',NVL(UNPLEDGEQTY,0)-NVL(RELEASEINVOKEQTY,0), 0)*FACTOR))> 0 ";
                     lcSqlcmd += "UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,0 AS TRANSACTION_NO, -5 AS SETTLEMENT_NO,'NA' AS SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS MEMBERCODE,";

@@ -83,7 +83,7 @@ namespace commonsegregaton
 
                 DataTable tblExportlist = new DataTable();
 
-                tlcFromession = "23";
+                tlcFromession = "SELECT EXFILENAME FROM EXPORTFILELIST";
                 loLdcommon.moDataadapter = new OracleDataAdapter(tlcFromession, loLdcommon.gcConn);
                 int cnt = loLdcommon.moDataadapter.Fill(tblExportlist);
 
