@@ -134,7 +134,7 @@ namespace commonsegregaton
                 }
 
                 loLdcommon.getsetupparameters(1, 5);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "PK")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {
@@ -228,7 +228,7 @@ namespace commonsegregaton
                     }
                     if(!string.IsNullOrEmpty(loLdcommon.gcErrormessage))
                     {
-                        if (loLdcommon.gcErrormessage.Substring(0, 2) != "PK")
+                        if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                         {
                             break;
                         }
