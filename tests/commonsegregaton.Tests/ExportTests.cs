@@ -119,6 +119,11 @@ namespace commonsegregaton.Tests
             Assert.Equal(new[] { loSpace.Output + "\\ISOVRE_NS_20250301_Cash_G1_A_0001.txt", loSpace.Output + "\\ISFTRE_NF_20250301_Futures_G2_A_001" }, laFiles);
             Assert.Equal(new[] { "01-03-2025,G1,CD1,NS,null,AC1,null,10,NP" }, File.ReadAllLines(laFiles[0]));
             Assert.Equal(new[] { "01-03-2025,G2,CD2,NF,null,AC3,null,12,345.18,USD" }, File.ReadAllLines(laFiles[1]));
+
+            ldclasslibrary loEmpty = loSpace.Ldcommon();
+            string lcEmpty = loSpace.Xml("empty.xml", laColumns);
+            Assert.False(new commonexseg().Intraday_Allocationexport(gdDate, loEmpty, loSpace.Output, lcEmpty, out DataTable loNone));
+            Assert.Equal("FILE PATH ERROR." + lcEmpty + " FILE IS EMPTY", loEmpty.gcErrormessage);
         }
 
         [Fact]
