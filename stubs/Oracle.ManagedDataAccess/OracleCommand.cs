@@ -10,7 +10,7 @@ namespace Oracle.ManagedDataAccess.Client
     public class OracleCommand : IDisposable
     {
         public string CommandText;
-        public OracleConnection Connection;
+        internal OracleConnection Connection;
         public OracleTransaction Transaction;
         public bool BindByName;
         public int ArrayBindCount;

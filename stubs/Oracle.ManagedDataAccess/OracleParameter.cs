@@ -6,8 +6,8 @@ namespace Oracle.ManagedDataAccess.Client
 {
     public class OracleParameter : IDisposable
     {
-        public string ParameterName;
-        public OracleDbType OracleDbType;
+        internal string ParameterName;
+        internal OracleDbType OracleDbType;
         public object Value;
 
         public OracleParameter(string tcName, OracleDbType tnType)
