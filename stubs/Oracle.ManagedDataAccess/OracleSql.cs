@@ -25,7 +25,7 @@ namespace Oracle.ManagedDataAccess.Client
                 return "\u0001" + (laLiterals.Count - 1) + "\u0002";
             });
             lcCode = Regex.Replace(lcCode, @"^\s*BEGIN\b(.*)\bEND\s*;?\s*$", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            lcCode = Regex.Replace(lcCode, @"\bDELETE\s+(?!FROM\b)", "DELETE FROM ", RegexOptions.IgnoreCase);
+            lcCode = Regex.Replace(lcCode, @"(^|;)(\s*)DELETE\s+(?!FROM\b)", "$1$2DELETE FROM ", RegexOptions.IgnoreCase);
             lcCode = Groupconstants(lcCode);
             lcCode = Regex.Replace(lcCode, @"(?<![:\w]):([A-Za-z_][A-Za-z0-9_$#]*)", loMatch =>
             {
