@@ -44,10 +44,6 @@ namespace Oracle.ManagedDataAccess.Client
             foreach (Match loGroup in Regex.Matches(tcCode, @"\bGROUP\s+BY\b", RegexOptions.IgnoreCase))
             {
                 int lnStart = loGroup.Index + loGroup.Length;
-                if (lnStart < lnDone)
-                {
-                    continue;
-                }
                 loResult.Append(tcCode, lnDone, lnStart - lnDone);
                 int lnDepth = 0;
                 int lnTerm = lnStart;
