@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using Ldcommon;
 using Oracle.ManagedDataAccess.Client;
@@ -8,7 +9,8 @@ namespace commonsegregaton.Tests
 {
     /// <summary>
     /// A folder of its own for one test: the database made from the shipped schema (with the firm's setup
-    /// parameters), the DP schemas ABC_DP and SHB_DP, and the test's input and output files.
+    /// parameters), the DP schemas ABC_DP and SHB_DP, and the test's input and output files. The jobs format
+    /// numbers in the current culture, so the test runs in the invariant one.
     /// </summary>
     internal sealed class Workspace : IDisposable
     {
@@ -16,6 +18,7 @@ namespace commonsegregaton.Tests
 
         public Workspace()
         {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Directory.CreateDirectory(gcFolder);
             Execute(Schema("segregation.sql"));
             Execute("INSERT INTO SETUPPARAMETERS (FIRMNUMBER, MODULENO, PARAMETERTYPE, TENANTUNICODE) VALUES ('ABC', 1, 5, 'TEN01')");
