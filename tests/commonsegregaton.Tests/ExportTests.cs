@@ -98,6 +98,11 @@ namespace commonsegregaton.Tests
             Assert.Equal(new[] { "1,L1,P1,FT,,S1,C1,10,0", "4,L1,P4,,STK,,C4,40,0" }, File.ReadAllLines(laFiles[0]));
             Assert.Equal(new[] { "3,L2,P3,FT,,S3,C3,30," }, File.ReadAllLines(laFiles[1]));
 
+            loSpace.Execute("DROP TABLE SETUPPARAMETERS");
+            ldclasslibrary loNosetup = loSpace.Ldcommon();
+            Assert.False(new commonexseg().Segregationexport(gdDate, loNosetup, loSpace.gcFolder, lcXml, out DataTable loNotwritten));
+            Assert.StartsWith("Error while reading setup parameters '", loNosetup.gcErrormessage);
+
             ldclasslibrary loMissing = loSpace.Ldcommon();
             Assert.False(new commonexseg().Segregationexport(gdDate, loMissing, loSpace.gcFolder, "none.xml", out DataTable loNone));
             Assert.Equal("File : none.xml does not exist...", loMissing.gcErrormessage);
@@ -206,6 +211,13 @@ namespace commonsegregaton.Tests
             Assert.Equal(Path.Combine(loSpace.gcFolder, "DSK_20250301.txt"), Assert.Single(loFastfiles.Rows.Cast<DataRow>())[0]);
             Assert.Null(loFast.gcConn);
             Assert.False(File.Exists(lcMf));
+            File.Delete(Path.Combine(loSpace.gcFolder, "DSK_20250301.txt"));
+
+            Directory.CreateDirectory(Path.Combine(loSpace.gcFolder, "DSK_20250301.txt"));
+            ldclasslibrary loFailing = loSpace.Ldcommon();
+            Assert.True(new commonexseg().Clientfundexport(gdDate, loFailing, loSpace.Output, "", out DataTable loNofiles, 0, 1, loTable, 0));
+            Assert.StartsWith("Error while Exporting '", loFailing.gcErrormessage);
+            Assert.Empty(loNofiles.Rows);
 
             ldclasslibrary loMissing = loSpace.Ldcommon();
             Assert.False(new commonexseg().Clientfundexport(gdDate, loMissing, loSpace.Output, "none.xml", out DataTable loNone, 0, 0, null, 0));
