@@ -57,14 +57,32 @@ namespace commonsegregaton.Tests
                 + "INSERT INTO INTRADAYRECEIPT VALUES ('ABC', 2024, 'B1', 'FY24', TO_DATE('2025-03-01','YYYY-MM-DD'), 60, 0, 0);"
                 + "INSERT INTO INTRADAYRECEIPT VALUES ('XYZ', 2025, 'B1', 'XYZ', TO_DATE('2025-03-01','YYYY-MM-DD'), 70, 0, 0);");
 
-            Assert.Equal(new[] { "C1", "MRG", "REM" }, Clients(loSpace, 0, 1));
-            Assert.Equal(new[] { "C1", "MRG" }, Clients(loSpace, 1, 1));
-            Assert.Equal(new[] { "C1", "REM" }, Clients(loSpace, 0, 0));
+            Assert.Equal(new[] { "C1", "MRG", "REM" }, Clients(loSpace.Ldcommon(), 0, 1));
+            Assert.Equal(new[] { "C1", "MRG" }, Clients(loSpace.Ldcommon(), 1, 1));
+            Assert.Equal(new[] { "C1", "REM" }, Clients(loSpace.Ldcommon(), 0, 0));
+
+            loSpace.Execute("INSERT INTO INTRADAYRECEIPT VALUES ('ABC', 2025, 'B2', 'C2', TO_DATE('2025-03-01','YYYY-MM-DD'), 80, 0, 0)");
+            ldclasslibrary loBranch = loSpace.Ldcommon();
+            loBranch.gcBranchid = "HB";
+            loBranch.gcBranchcode = "B2";
+            Assert.Equal(new[] { "C2" }, Clients(loBranch, 0, 1));
+            Assert.Equal(new[] { "C2" }, Clients(Familyuser(loSpace), 0, 1));
         }
 
-        private static string[] Clients(Workspace toSpace, int tnIgnoreRemissier, int tnIncludemarginaccount)
+        /// <summary>A sub-head-office user over B1 and B2 whose family filter keeps B2.</summary>
+        private static ldclasslibrary Familyuser(Workspace toSpace)
         {
             ldclasslibrary loLdcommon = toSpace.Ldcommon();
+            loLdcommon.gcBranchid = "HB";
+            loLdcommon.gnSubho = 1;
+            loLdcommon.gaSubbranchho = new[] { "B1", "B2", "" };
+            loLdcommon.gnFamilyfilter = 1;
+            loLdcommon.gaSubbranchcode = new[] { "B2", "" };
+            return loLdcommon;
+        }
+
+        private static string[] Clients(ldclasslibrary loLdcommon, int tnIgnoreRemissier, int tnIncludemarginaccount)
+        {
             loLdcommon.gcFinancialyear = "2025";
             loLdcommon.gnFinancialyear = 2025;
             DataTable loReceipts = new commonexseg().Intradayallocation_receipt(gdDate, loLdcommon, tnIgnoreRemissier, tnIncludemarginaccount, new DateTime(2025, 3, 5));
@@ -79,7 +97,9 @@ namespace commonsegregaton.Tests
             string lcTrade = "INSERT INTO BTRN (BRANCH_CODE, INSTRUMENT_CODE, PRODUCT_CODE, CATEGORY, TRANSACTION_NO, SETTLEMENT_NO, SETTLEMENT_TYPE, CM_CODE, BEN_CODE, TRANTYPE, TRANSACTION_TYPE, QUANTITY, TRANSACTION_DATE, Y_DT_TRANSACTION_DATE) VALUES ('B1', 'INE1', 'EQ', 'C', 5, 7, 'N', 'CM1', NULL, {0}, 'T', {1}, TO_DATE('2025-03-01','YYYY-MM-DD'), TO_DATE('2025-03-01','YYYY-MM-DD'));";
             string lcPledge = "INSERT INTO BOLTRN (BRANCH_CODE, INSTRUMENT_CODE, PRODUCT_CODE, CATEGORY, TRANSACTION_NO, CM_CODE, BEN_CODE, TRANTYPE, TRANSACTION_TYPE, QUANTITY, TRANSACTION_DATE, Y_DT_TRANSACTION_DATE) VALUES ('B1', 'INE2', 'EQ', 'C', {0}, '{1}', 'BEN1', 116, 'PL', 0, TO_DATE('2025-03-01','YYYY-MM-DD'), TO_DATE('2025-03-01','YYYY-MM-DD'));"
                 + "INSERT INTO BMRG VALUES ({0}, {2}, 0, 0, 0, 1, TO_DATE('2025-03-01','YYYY-MM-DD'), TO_DATE('2025-03-01','YYYY-MM-DD'));";
-            loSpace.Execute(string.Format(lcTrade, 101, 100) + string.Format(lcTrade, 111, 30) + string.Format(lcPledge, 21, "CM1", 8) + string.Format(lcPledge, 22, "CM2", 9), "ABC_DP");
+            loSpace.Execute(string.Format(lcTrade, 101, 100) + string.Format(lcTrade, 111, 30) + string.Format(lcPledge, 21, "CM1", 8) + string.Format(lcPledge, 22, "CM2", 9)
+                + string.Format(lcTrade, 101, 40).Replace("INTO BTRN", "INTO BSHBTRN").Replace("INE1", "INE3") + string.Format(lcTrade, 101, 60).Replace("'B1', 'INE1'", "'B2', 'INE4'"), "ABC_DP");
+            loSpace.Execute(string.Format(lcPledge, 22, "CM2", 5), "SHB_DP");
 
             ldclasslibrary loLdcommon = loSpace.Ldcommon();
             DataTable loShort = new commonexseg().CommonSegregationshortreporting(gdDate, loLdcommon, 0, null);
@@ -92,6 +112,15 @@ namespace commonsegregaton.Tests
             DataRow loMargin = loCmrows.Select("SETTLEMENT_NO = -4").Single();
             Assert.Equal("CM2", loMargin["CM_CODE"]);
             Assert.Equal(9m, loMargin["SHORT_QUANTITY"]);
+            Assert.Equal(5m, loCmrows.Select("SETTLEMENT_NO = -5").Single()["SHORT_QUANTITY"]);
+            Assert.Single(loCmrows.Select("INSTRUMENT_CODE = 'INE1'"));
+            Assert.Single(loCmrows.Select("INSTRUMENT_CODE = 'INE3'"));
+
+            ldclasslibrary loBranch = loSpace.Ldcommon();
+            loBranch.gcBranchid = "HB";
+            loBranch.gcBranchcode = "B2";
+            Assert.Equal("INE4", new commonexseg().CommonSegregationshortreporting(gdDate, loBranch, 0, null).Rows.Cast<DataRow>().Single()["INSTRUMENT_CODE"]);
+            Assert.Equal("INE4", new commonexseg().CommonSegregationshortreporting(gdDate, Familyuser(loSpace), 0, null).Rows.Cast<DataRow>().Single()["INSTRUMENT_CODE"]);
 
             ldclasslibrary loEmpty = loSpace.Ldcommon();
             Assert.Null(new commonexseg().CommonSegregationshortreporting(gdDate.AddDays(1), loEmpty, 0, null));

@@ -152,7 +152,7 @@ namespace commonsegregaton
                 strsql += Localization.GetStringRT(88581);
                 strsql += Localization.GetStringRT(534806);
                 strsql += Localization.GetStringRT(534901);
-                strsql = strsql + Localization.GetStringRT(436351) + loLdcommon.gcFirmnumber + Localization.GetStringRT(466);
+                strsql = strsql + Localization.GetStringRT(436351) + loLdcommon.gcFirmnumber + Localization.GetStringRT(466) + lcBranchcodes + lcBranchdealers;
                 strsql = strsql + Localization.GetStringRT(436454) + loLdcommon.gcFinancialyear + Localization.GetStringRT(466);
                 strsql += Localization.GetStringRT(461193);
                 strsql += Localization.GetStringRT(88864);
@@ -515,7 +515,7 @@ namespace commonsegregaton
                 {
                     if (Regex.Match(exc.StackTrace, Localization.GetStringRT(485256)).Index > 0)
                     {
-                        Errorline = Convert.ToInt32(exc.StackTrace.Substring(exc.StackTrace.IndexOf(Localization.GetStringRT(485267), 0) + 6));
+                        int.TryParse(Regex.Match(exc.StackTrace.Substring(exc.StackTrace.IndexOf(Localization.GetStringRT(485267), 0) + 6), @"\d+").Value, out Errorline);
                     }
                 }
                 loLdcommon.gcErrormessage = Localization.GetStringRT(485280) + exc.Message + System.Environment.NewLine +

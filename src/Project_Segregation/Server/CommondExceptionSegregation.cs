@@ -47,7 +47,7 @@ namespace commonsegregaton
                             lcBranch = " AND BRANCH_CODE IN (";
                             for (i = 0; i <= loLdcommon.gaSubbranchho.Length - 1; i++)
                             {
-                                lcBranch = lcBranch + "'" + loLdcommon.gaSubbranchho[i] + "'" + ", ";
+                                lcBranch = lcBranch + "'" + loLdcommon.gaSubbranchho[i] + "'";
                                 if (i + 1 <= loLdcommon.gaSubbranchho.Length - 1)
                                 {
                                     if (loLdcommon.gaSubbranchho[i + 1].Trim() != String.Empty)
@@ -69,31 +69,31 @@ namespace commonsegregaton
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
-                                        lcSubbranchcode = lcSubbranchcode + "' " + loLdcommon.gaSubbranchcode[i] + "'" + ", ";
+                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'";
                                     }
                                     else if (loLdcommon.gnSubFamilyfilter == 1)
                                     {
-                                        lcSubbranchcode = lcSubbranchcode + "' " + loLdcommon.gaSubbranchcode[i] + "'" + ", ";
+                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'";
                                     }
                                     else if (loLdcommon.gnDealerfilter == 1)
                                     {
-                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'" + ", ";
+                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'";
                                     }
                                     else if (loLdcommon.gnCurDealerfilter == 1)
                                     {
-                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'" + ", ";
+                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'";
                                     }
                                     else if (loLdcommon.gnTeamleaderfilter == 1)
                                     {
-                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'" + ", ";
+                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'";
                                     }
                                     else if (loLdcommon.gnIntroducerfilter == 1)
                                     {
-                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'" + ", ";
+                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'";
                                     }
                                     else
                                     {
-                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'" + ", ";
+                                        lcSubbranchcode = lcSubbranchcode + "'" + loLdcommon.gaSubbranchcode[i] + "'";
                                     }
                                     if (i + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                     {
@@ -238,10 +238,12 @@ namespace commonsegregaton
                     lcSqlcmd += "SUM(QUANTITY*DECODE(TRANTYPE,101,1,-1)) AS SHORT_QUANTITY FROM ( ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO,SETTLEMENT_NO,SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS BEN_CODE,";
                     lcSqlcmd += "TRANTYPE,TRANSACTION_TYPE,QUANTITY FROM " + loLdcommon.gcFirmnumber + "_DP.BTRN WHERE  TRANTYPE IN (101,111) ";
+                    lcSqlcmd += "AND CM_CODE = :CMCODE ";
                     lcSqlcmd += "AND TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
                     lcSqlcmd += "Y_DT_TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO,SETTLEMENT_NO,SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS BEN_CODE,";
                     lcSqlcmd += "TRANTYPE,TRANSACTION_TYPE,QUANTITY FROM " + loLdcommon.gcFirmnumber + "_DP.BMTD WHERE  TRANTYPE IN (101,111) ";
+                    lcSqlcmd += "AND CM_CODE = :CMCODE ";
                     lcSqlcmd += "AND TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
                     lcSqlcmd += "Y_DT_TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD')) ";
                     lcSqlcmd += "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO,SETTLEMENT_NO,SETTLEMENT_TYPE,CM_CODE, NVL(BEN_CODE,' ') ";
@@ -279,16 +281,18 @@ namespace commonsegregaton
                     lcSqlcmd += "SUM(QUANTITY*DECODE(TRANTYPE,101,1,-1)) AS SHORT_QUANTITY FROM ( ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO,SETTLEMENT_NO,SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS BEN_CODE,";
                     lcSqlcmd += "TRANTYPE,TRANSACTION_TYPE,QUANTITY FROM " + loLdcommon.gcFirmnumber + "_DP.BSHBTRN WHERE TRANTYPE IN (101,111) ";
+                    lcSqlcmd += "AND CM_CODE = :CMCODE ";
                     lcSqlcmd += "AND TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
                     lcSqlcmd += "Y_DT_TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO,SETTLEMENT_NO,SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS BEN_CODE,";
                     lcSqlcmd += "TRANTYPE,TRANSACTION_TYPE,QUANTITY FROM " + loLdcommon.gcFirmnumber + "_DP.BSHBMTD WHERE TRANTYPE IN (101,111) ";
+                    lcSqlcmd += "AND CM_CODE = :CMCODE ";
                     lcSqlcmd += "AND TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
                     lcSqlcmd += "Y_DT_TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD')) ";
                     lcSqlcmd += "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,TRANSACTION_NO,SETTLEMENT_NO,SETTLEMENT_TYPE,CM_CODE, NVL(BEN_CODE,' ') ";
                     lcSqlcmd += "UNION ALL ";
                     lcSqlcmd += "SELECT BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY,0 AS TRANSACTION_NO, -5 AS SETTLEMENT_NO,'NA' AS SETTLEMENT_TYPE,CM_CODE,NVL(BEN_CODE,' ') AS MEMBERCODE,";
-                    lcSqlcmd = lcSqlcmd + "ABS(SUM(DECODE(B.TRANSACTION_TYPE,'PL',NVL(PLEDGEQTY,0)-NVL(PLEDGEINVOKEQTY,0),'RP',NVL(UNPLEDGEQTY,0)-NVL(RELEASEINVOKEQTY,0), 0)*FACTOR)) AS SHORT_QUANTITY FROM " + loLdcommon.gcFirmnumber + "_DP.BMRG A,SHB_DP.BOLTRN B ";
+                    lcSqlcmd = lcSqlcmd + "ABS(SUM(DECODE(B.TRANSACTION_TYPE,'PL',NVL(PLEDGEQTY,0)-NVL(PLEDGEINVOKEQTY,0),'RP',NVL(UNPLEDGEQTY,0)-NVL(RELEASEINVOKEQTY,0), 0)*FACTOR)) AS SHORT_QUANTITY FROM SHB_DP.BMRG A,SHB_DP.BOLTRN B ";
                     lcSqlcmd += "WHERE A.TRANSACTION_NO=  B.TRANSACTION_NO  AND B.TRANTYPE IN (116,117) ";
                     lcSqlcmd += "AND B.TRANSACTION_DATE  = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') ";
                     lcSqlcmd += "AND  B.Y_DT_TRANSACTION_DATE = TO_DATE('" + tdTransactiondate.ToString("yyyy-MM-dd") + "', 'YYYY-MM-DD') AND ";
@@ -316,6 +320,7 @@ namespace commonsegregaton
                     lcSqlcmd += "AND A.CONTRACT_NO  = B.REFERED_SERIAL_NO ";
                     lcSqlcmd += "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY, 0, -5,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
                 }
+                lcSqlcmd = "SELECT * FROM (" + lcSqlcmd + ") WHERE 1 = 1" + lcBranch + lcSubbranchcode;
                 loLdcommon.moDataadapter = new OracleDataAdapter(@lcSqlcmd, loLdcommon.gcConn);
                 if (tnIntradayshortage != 0)
                 {
@@ -354,7 +359,7 @@ namespace commonsegregaton
                 {
                     if (Regex.Match(ex.StackTrace, "([0-9][0-9][0-9])").Index > 0)
                     {
-                        methodname = Convert.ToString(ex.StackTrace.Substring(ex.StackTrace.IndexOf("line", 0) + 6));
+                        methodname = Convert.ToString(ex.StackTrace.Substring(ex.StackTrace.IndexOf("line", 0) + 5));
                     }
                 }
                 loLdcommon.gcErrormessage = "Error trace = " + ex.Message + Environment.NewLine + "Error occured in " + MethodBase.GetCurrentMethod().Name + " at line no " + methodname;
