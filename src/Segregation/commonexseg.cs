@@ -69,7 +69,7 @@ namespace commonsegregaton
                         {
                             if (Regex.Match(e.StackTrace, "at System").Index > 0)
                             {
-                                lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 6));
+                                lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
                             }
                         }
 
@@ -166,7 +166,7 @@ namespace commonsegregaton
                 {
                     if (Regex.Match(e.StackTrace, "at System").Index > 0)
                     {
-                        lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 6));
+                        lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
                     }
                 }
                 loLdcommon.gcErrormessage = "Error : " + e.Message + Environment.NewLine + "Method  Name: " + MethodInfo.GetCurrentMethod().Name + " \n " + lcMethodAtRuntime;
@@ -181,9 +181,9 @@ namespace commonsegregaton
             }
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
-                loLdcommon.gcConn.Dispose();
+                loLdcommon.gcConn?.Dispose();
                 loLdcommon.gcConn = null;
             }
 
@@ -247,7 +247,7 @@ namespace commonsegregaton
                         {
                             if (Regex.Match(e.StackTrace, "at System").Index > 0)
                             {
-                                lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 6));
+                                lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
                             }
                         }
 
@@ -266,7 +266,7 @@ namespace commonsegregaton
 
                 
                 string lcOutputfilename = string.Empty;
-                lcOutputfilename = lcExportpath + @"\" + "Commonsegregation" + DateTime.Now.ToString("_yyyyMMdd_HHmmss") + ".txt";
+                lcOutputfilename = lcExportpath + @"\" + "Sa04export" + DateTime.Now.ToString("_yyyyMMdd_HHmmss") + ".txt";
                 int lnNoofrecords;
                 int lnRowscompleted;
                 lnNoofrecords = loSapdatatable.Rows.Count;
@@ -344,7 +344,7 @@ namespace commonsegregaton
                 {
                     if (Regex.Match(e.StackTrace, "at System").Index > 0)
                     {
-                        lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 6));
+                        lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
                     }
                 }
                 loLdcommon.gcErrormessage = "Error : " + e.Message + Environment.NewLine + "Method  Name: " + MethodInfo.GetCurrentMethod().Name + " \n " + lcMethodAtRuntime;
@@ -358,9 +358,9 @@ namespace commonsegregaton
             }
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
-                loLdcommon.gcConn.Dispose();
+                loLdcommon.gcConn?.Dispose();
                 loLdcommon.gcConn = null;
             }
 

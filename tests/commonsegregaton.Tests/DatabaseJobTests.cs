@@ -146,6 +146,7 @@ namespace commonsegregaton.Tests
                 new[] { loSaved["FIRMNUMBER"], loSaved["OUTLETNUMBER"], loSaved["ITEMCODE"], loSaved["ASSETCODE"], loSaved["EXECDATE"], loSaved["ENTRYDATE"], loSaved["NETRECONAMT"], loSaved["ENTRYUSERID"] });
 
             ldclasslibrary loMissing = loSpace.Ldcommon();
+            loMissing.moDataadapter = null;
             Assert.Null(new commonexseg().Collateralallocationsave(loSpace.gcFolder + "/none.xml", gdDate, loMissing, 0));
             Assert.StartsWith("During Collateral allocation the Xml file is not available", loMissing.gcErrormessage);
         }

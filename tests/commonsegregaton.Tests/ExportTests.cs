@@ -27,6 +27,7 @@ namespace commonsegregaton.Tests
             Assert.Equal(new object[] { "bodepiexport", lcFile, 3m, 2m }, new[] { loStat["PROCESSNAME"], loStat["FILENAME"], loStat["TOTALRECORDS"], loStat["PROCESSEDRECORDS"] });
 
             ldclasslibrary loMissing = loSpace.Ldcommon();
+            loMissing.moDataadapter = null;
             Assert.Null(new commonexseg().bodepiexport(loMissing, loSpace.gcFolder, "none.xml"));
             Assert.Equal("The Export file none.xml does not exist", loMissing.gcErrormessage);
         }
@@ -50,6 +51,7 @@ namespace commonsegregaton.Tests
             Assert.Equal(2, loSpace.Query("SELECT * FROM USERIMPORTFILESSTAT WHERE PROCESSNAME IN ('acomexport', 'sa04exportimport')").Rows.Count);
 
             ldclasslibrary loMissing = loSpace.Ldcommon();
+            loMissing.moDataadapter = null;
             Assert.Null(new commonexseg().Sa04export(loMissing, loSpace.Output, "none.xml"));
             Assert.Equal("The Export file none.xml does not exist", loMissing.gcErrormessage);
         }
@@ -62,6 +64,7 @@ namespace commonsegregaton.Tests
             string lcXml = loSpace.Xml("bod.xml", laColumns,
                 new object[] { "2025-03-01", "F1", "HEM", "FM", "D1", "001", "5", "X", "V1", "S1", "5", "L1", "T1", "SF", "ACC1" },
                 new object[] { "2025-03-01", "F1", "HEM", "FM", "D1", "000", "0", "X", "V2", "S2", "0", "L2", "T2", "SF", "ACC2" },
+                new object[] { "2025-03-01", "F1", "HEM", "FM", "D1", "001", "", "X", "V6", "S6", "0", "L6", "T6", "SF", "ACC6" },
                 new object[] { "2025-03-01", "F1", "HEM", "FM", "D1", "999", "0", "X", "", "", "0", "L3", "T3", "SF", "ACC3" },
                 new object[] { "2025-03-01", "F2", "HEM", "FM", "D1", "001", "7", "X", "V4", "S4", "7", "L4", "T4", "SF", "ACC4" },
                 new object[] { "2025-03-01", "F2", "XYZ", "FM", "D2", "001", "8", "X", "V5", "S5", "8", "L5", "T5", "SF", "ACC5" });
@@ -78,6 +81,15 @@ namespace commonsegregaton.Tests
             string lcEmpty = loSpace.Xml("empty.xml", laColumns);
             Assert.False(new commonexseg().bod_Segregationexport(gdDate, loEmpty, loSpace.Output, lcEmpty, out DataTable loNone));
             Assert.Equal("File " + lcEmpty + " does not have any data.Insert data in table", loEmpty.gcErrormessage);
+
+            string lcOther = loSpace.Xml("other.xml", laColumns, new object[] { "2025-03-01", "F3", "XYZ", "FM", "D3", "001", "9", "X", "V7", "S7", "9", "L7", "T7", "SF", "ACC7" });
+            Assert.True(new commonexseg().bod_Segregationexport(gdDate, loSpace.Ldcommon(), loSpace.gcFolder, lcOther, out DataTable loOtherfiles));
+            Assert.Equal(new[] { "L7,F3,T7,D3,V7,X,S7,SF,ACC7" }, File.ReadAllLines(Path.Combine(loSpace.gcFolder, "D3_010325_XYZ_F3_FM_0001")));
+
+            ldclasslibrary loMissing = loSpace.Ldcommon();
+            loMissing.moDataadapter = null;
+            Assert.False(new commonexseg().bod_Segregationexport(gdDate, loMissing, loSpace.Output, "none.xml", out DataTable loNofile));
+            Assert.Equal("File none.xml does not exist", loMissing.gcErrormessage);
         }
 
         [Fact]
@@ -89,6 +101,7 @@ namespace commonsegregaton.Tests
                 new object[] { "L2", "FILESIZE", "PIPE", "FT", "", "1", "S3", "", "C3", "0", "", "30", "3", "P3", "R3" },
                 new object[] { "L1", "DELIMETER", "PIPE", "FT", "", "1", "S1", "", "C1", "0", "", "10", "1", "P1", "R1" },
                 new object[] { "L1", "DELIMETER", "PIPE", "FT", "", "0", "S2", "", "C2", "0", "", "20", "2", "P2", "R2" },
+                new object[] { "L1", "DELIMETER", "PIPE", "FT", "", "", "S5", "", "C5", "0", "", "50", "5", "P5", "R5" },
                 new object[] { "L1", "DELIMETER", "PIPE", "FT", "CANCEL", "0", "S4", "STK", "C4", "0", "", "40", "4", "P4", "R4" });
 
             Assert.True(new commonexseg().Segregationexport(gdDate, loSpace.Ldcommon(), loSpace.gcFolder, lcXml, out DataTable loFiles));
@@ -104,6 +117,7 @@ namespace commonsegregaton.Tests
             Assert.StartsWith("Error while reading setup parameters '", loNosetup.gcErrormessage);
 
             ldclasslibrary loMissing = loSpace.Ldcommon();
+            loMissing.moDataadapter = null;
             Assert.False(new commonexseg().Segregationexport(gdDate, loMissing, loSpace.gcFolder, "none.xml", out DataTable loNone));
             Assert.Equal("File : none.xml does not exist...", loMissing.gcErrormessage);
         }
@@ -116,6 +130,7 @@ namespace commonsegregaton.Tests
             string lcXml = loSpace.Xml("alloc.xml", laColumns,
                 new object[] { "G1", "A", "", "", "CD1", "", "AC1", "Cash", "NS", "", "10", "", "10", "01-03-2025", "INR" },
                 new object[] { "G1", "A", "", "", "CD1", "", "AC2", "Cash", "NS", "", "0", "", "5", "01-03-2025", "INR" },
+                new object[] { "G1", "A", "", "", "CD1", "", "AC4", "Cash", "NS", "", "", "", "5", "01-03-2025", "INR" },
                 new object[] { "G2", "A", "", "", "CD2", "", "AC3", "Futures", "NF", "", "3", "12345.678", "0.5", "01-03-2025", "USD" });
 
             Assert.True(new commonexseg().Intraday_Allocationexport(gdDate, loSpace.Ldcommon(), loSpace.Output, lcXml, out DataTable loFiles));
@@ -129,6 +144,15 @@ namespace commonsegregaton.Tests
             string lcEmpty = loSpace.Xml("empty.xml", laColumns);
             Assert.False(new commonexseg().Intraday_Allocationexport(gdDate, loEmpty, loSpace.Output, lcEmpty, out DataTable loNone));
             Assert.Equal("FILE PATH ERROR." + lcEmpty + " FILE IS EMPTY", loEmpty.gcErrormessage);
+
+            string lcOther = loSpace.Xml("other.xml", laColumns, new object[] { "G3", "A", "", "", "CD3", "", "AC5", "Other", "NO", "", "2", "", "2", "01-03-2025", "EUR" });
+            Assert.True(new commonexseg().Intraday_Allocationexport(gdDate, loSpace.Ldcommon(), loSpace.gcFolder, lcOther, out DataTable loOtherfiles));
+            Assert.Equal(new[] { "01-03-2025,G3,CD3,NO,null,AC5,null,2,EUR" }, File.ReadAllLines(Path.Combine(loSpace.gcFolder, "NO_20250301_Other_G3_A_0001")));
+
+            ldclasslibrary loMissing = loSpace.Ldcommon();
+            loMissing.moDataadapter = null;
+            Assert.False(new commonexseg().Intraday_Allocationexport(gdDate, loMissing, loSpace.Output, "none.xml", out DataTable loNofile));
+            Assert.Equal("FILE PATH ERROR.none.xml PATH IS NOT EXIST", loMissing.gcErrormessage);
         }
 
         [Fact]

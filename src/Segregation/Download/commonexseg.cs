@@ -136,7 +136,7 @@ namespace commonsegregaton
                 }
                 else
                 {
-                    tcFilenamefullpath = tlcExportfileDirectoryname + Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0');
+                    tcFilenamefullpath = Path.Combine(tlcExportfileDirectoryname, Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0'));
                 }
                 if (File.Exists(tcFilenamefullpath) == true)
                 {
@@ -185,7 +185,7 @@ namespace commonsegregaton
                             }
                             else
                             {
-                                tcFilenamefullpath = tlcExportfileDirectoryname + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0');
+                                tcFilenamefullpath = Path.Combine(tlcExportfileDirectoryname, Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0'));
                             }
                             if (File.Exists(tcFilenamefullpath) == true)
                             {
@@ -203,6 +203,8 @@ namespace commonsegregaton
                         }
                         if (string.IsNullOrEmpty(Convert.ToString(loExportxml.Rows[tlnI]["sequence"])))
                         { loExportxml.Rows[tlnI]["sequence"] = "000"; }
+                        if (string.IsNullOrEmpty(Convert.ToString(loExportxml.Rows[tlnI]["amount"])))
+                        loExportxml.Rows[tlnI]["amount"] = 0;
                         if (Convert.ToDouble(loExportxml.Rows[tlnI]["amount"]) != 0 || Convert.ToString(loExportxml.Rows[tlnI]["sequence"]).Trim() == "999")
                         {
                             tlcComputername = Convert.ToString(loExportxml.Rows[tlnI]["format"]).Trim();
@@ -212,8 +214,6 @@ namespace commonsegregaton
                             loExportxml.Rows[tlnI]["serialno"] = "000";
                             if (string.IsNullOrEmpty(Convert.ToString(loExportxml.Rows[tlnI]["amountorg"])))
                             loExportxml.Rows[tlnI]["amountorg"] = 0;
-                            if (string.IsNullOrEmpty(Convert.ToString(loExportxml.Rows[tlnI]["amount"])))
-                            loExportxml.Rows[tlnI]["amount"] = 0;
                             if (string.IsNullOrEmpty(Convert.ToString(loExportxml.Rows[tlnI]["subscribername"])))
                             loExportxml.Rows[tlnI]["subscribername"] = "000";
                             loExportfile.WriteLine(Convert.ToString(loExportxml.Rows[tlnI]["lesseedes"]) + "," + Convert.ToString(loExportxml.Rows[tlnI]["exfilename"]).Trim() + "," + Convert.ToString(loExportxml.Rows[tlnI]["tranno"]).Trim() + "," + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "," + Convert.ToString(loExportxml.Rows[tlnI]["voucherno"]).Trim() + "," + Convert.ToString(loExportxml.Rows[tlnI]["format"]).Trim() + "," + Convert.ToString(loExportxml.Rows[tlnI]["serialno"]).Trim() + "," + (Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim()=="SMC" ? string.Format("{0:####.00}", Math.Abs(Convert.ToDouble(loExportxml.Rows[tlnI]["amountorg"]) - Convert.ToDouble(loExportxml.Rows[tlnI]["suffix"])) ):Convert.ToString(loExportxml.Rows[tlnI]["suffix"]).Trim()) + "," + (Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim()=="UAT" ? "" : Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim()=="HEM" ? "*ERROR" : Convert.ToString(loExportxml.Rows[tlnI]["accountname"]).Trim()));
@@ -254,7 +254,7 @@ namespace commonsegregaton
                 if (Regex.IsMatch(ex.StackTrace, @"\d" + @"\d\d\d\d\d"+ Environment.NewLine))
                 {
                     if (Regex.Match(ex.StackTrace, @"\d" + @"\d\d\d\d\d"+ Environment.NewLine).Index > 0)
-                        { errorline =Convert.ToInt32( ex.StackTrace.Substring( ex.StackTrace.IndexOf(@"\d" + @"\d\d\d\d\d"+ Environment.NewLine, 0) + 6)); }
+                        { errorline =Convert.ToInt32(Regex.Match(ex.StackTrace, @"\d" + @"\d\d\d\d\d"+ Environment.NewLine).Value); }
                 }
                 loLdcommon.gcErrormessage = "Exception Error; Message:" + ex.Message + Environment.NewLine + " at " + System.Reflection.MethodBase.GetCurrentMethod().Name + " On line no : " + errorline.ToString();
                 if (loExportfile != null)
@@ -273,9 +273,9 @@ namespace commonsegregaton
             }
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
-                loLdcommon.gcConn.Dispose();
+                loLdcommon.gcConn?.Dispose();
                 loLdcommon.gcConn = null;
             }
         }

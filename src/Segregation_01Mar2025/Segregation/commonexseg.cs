@@ -219,7 +219,7 @@ namespace commonsegregaton
                 if (Regex.IsMatch(ex.StackTrace, @"\d+"))
 
                     if (Regex.Match(ex.StackTrace, @"\d+").Index > 0)
-                        StackTracemsg = Convert.ToString(ex.StackTrace.Substring(ex.StackTrace.IndexOf(@".cs:line", 0) + 6));
+                        StackTracemsg = Regex.Match(ex.StackTrace, @"\.cs:line (\d+)").Groups[1].Value;
                 loLdcommon.gcErrormessage = "Error while Allocation execution...:  " + ex.Message + System.Environment.NewLine +
                     "Description : " + System.Reflection.MethodBase.GetCurrentMethod().Name + " at " + StackTracemsg;
                 loLdcommon.WriteToErrorLog(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, "", "0", lcSql);
@@ -232,9 +232,9 @@ namespace commonsegregaton
 
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
-                loLdcommon.gcConn.Dispose();
+                loLdcommon.gcConn?.Dispose();
                 loLdcommon.gcConn = null;
             }
         }

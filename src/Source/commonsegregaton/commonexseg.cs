@@ -154,7 +154,7 @@ namespace commonsegregaton {
                 }
                 else
                 {
-                    cvPath = savepath + System.Convert.ToString(ldtfile.Rows[0]["filetype"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + cvFormat.Trim() + "_" + cvKey.Trim() + "_" + cvDelimeter.Trim() + "_" + lnfilerun.ToString().PadLeft(4, '0');
+                    cvPath = savepath + Path.DirectorySeparatorChar + System.Convert.ToString(ldtfile.Rows[0]["filetype"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + cvFormat.Trim() + "_" + cvKey.Trim() + "_" + cvDelimeter.Trim() + "_" + lnfilerun.ToString().PadLeft(4, '0');
                 }
 
                 if (System.IO.File.Exists(cvPath))
@@ -208,7 +208,7 @@ namespace commonsegregaton {
                             }
                             else
                             {
-                                cvPath = savepath + System.Convert.ToString(ldtfile.Rows[lnRow]["filetype"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + cvFormat.Trim() + "_" + cvKey.Trim() + "_" + cvDelimeter.Trim() + "_" + lnfilerun.ToString().PadLeft(4, '0');
+                                cvPath = savepath + Path.DirectorySeparatorChar + System.Convert.ToString(ldtfile.Rows[lnRow]["filetype"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + cvFormat.Trim() + "_" + cvKey.Trim() + "_" + cvDelimeter.Trim() + "_" + lnfilerun.ToString().PadLeft(4, '0');
                             }
 
                             if (System.IO.File.Exists(cvPath))
@@ -230,6 +230,10 @@ namespace commonsegregaton {
                         {
                             ldtfile.Rows[lnRow]["Subrecordcode"] = " ";
                         }
+                        if (string.IsNullOrEmpty(System.Convert.ToString(ldtfile.Rows[lnRow]["Records"])))
+                        {
+                            ldtfile.Rows[lnRow]["Records"] = 0;
+                        }
 
                         if (System.Convert.ToDouble(ldtfile.Rows[lnRow]["Records"]) != 0 || System.Convert.ToString(ldtfile.Rows[lnRow]["Subrecordcode"]).Trim() == "CANCEL")
                         {
@@ -245,10 +249,6 @@ namespace commonsegregaton {
                             if (string.IsNullOrEmpty(System.Convert.ToString(ldtfile.Rows[lnRow]["SubAmount"])))
                             {
                                 ldtfile.Rows[lnRow]["SubAmount"] = 0;
-                            }
-                            if (string.IsNullOrEmpty(System.Convert.ToString(ldtfile.Rows[lnRow]["Records"])))
-                            {
-                                ldtfile.Rows[lnRow]["Records"] = 0;
                             }
                             if (string.IsNullOrEmpty(System.Convert.ToString(ldtfile.Rows[lnRow]["Formatby"])))
                             {
@@ -348,9 +348,9 @@ namespace commonsegregaton {
             }
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
-                loLdcommon.gcConn.Dispose();
+                loLdcommon.gcConn?.Dispose();
                 loLdcommon.gcConn = null;
             }
         }

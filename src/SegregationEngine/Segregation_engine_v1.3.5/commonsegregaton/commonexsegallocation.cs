@@ -130,7 +130,7 @@ namespace commonsegregaton
                 }
                 else
                 {
-                    FilePath = lcFileLocation + Convert.ToString(ldtblFilerecords.Rows[0]["USERDEFINEDFILENAMEEXTENSION"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + g_USERDEFINEDFILENAME.Trim() + "_" + lcAccountgroup1.Trim() + "_" + lcAccountgroup1status.Trim() + @"_" + iCount.ToString().PadLeft(4, '0');
+                    FilePath = Path.Combine(lcFileLocation, Convert.ToString(ldtblFilerecords.Rows[0]["USERDEFINEDFILENAMEEXTENSION"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + g_USERDEFINEDFILENAME.Trim() + "_" + lcAccountgroup1.Trim() + "_" + lcAccountgroup1status.Trim() + @"_" + iCount.ToString().PadLeft(4, '0'));
                 }
                 if (File.Exists(FilePath))
                     File.Delete(FilePath);
@@ -177,7 +177,7 @@ namespace commonsegregaton
                             }
                             else
                             {
-                                FilePath = lcFileLocation + Convert.ToString(ldtblFilerecords.Rows[i]["USERDEFINEDFILENAMEEXTENSION"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + g_USERDEFINEDFILENAME.Trim() + "_" + lcAccountgroup1.Trim() + "_" + lcAccountgroup1status.Trim() + @"_" + iCount.ToString().PadLeft(4, '0');
+                                FilePath = Path.Combine(lcFileLocation, Convert.ToString(ldtblFilerecords.Rows[i]["USERDEFINEDFILENAMEEXTENSION"]).Trim() + "_" + tdTransactiondate.ToString("yyyyMMdd") + "_" + g_USERDEFINEDFILENAME.Trim() + "_" + lcAccountgroup1.Trim() + "_" + lcAccountgroup1status.Trim() + @"_" + iCount.ToString().PadLeft(4, '0'));
                             }
 
                             if (File.Exists(FilePath))
@@ -196,6 +196,10 @@ namespace commonsegregaton
                         {
                             ldtblFilerecords.Rows[i]["HEADERVALUE"] = "null";
                         }
+                        if (string.IsNullOrEmpty(Convert.ToString(ldtblFilerecords.Rows[i]["QUANTITY"])))
+                        {
+                            ldtblFilerecords.Rows[i]["QUANTITY"] = 0;
+                        }
 
                         if (Convert.ToDouble(ldtblFilerecords.Rows[i]["QUANTITY"]) != 0 || (Convert.ToString(ldtblFilerecords.Rows[i]["HEADERVALUE"]).Trim()) == "SL")
                         {
@@ -211,10 +215,6 @@ namespace commonsegregaton
                             if (string.IsNullOrEmpty(Convert.ToString(ldtblFilerecords.Rows[i]["AVGREQIREDMARGIN"])))
                             {
                                 ldtblFilerecords.Rows[i]["AVGREQIREDMARGIN"] = 0;
-                            }
-                            if (string.IsNullOrEmpty(Convert.ToString(ldtblFilerecords.Rows[i]["QUANTITY"])))
-                            {
-                                ldtblFilerecords.Rows[i]["QUANTITY"] = 0;
                             }
                             if (string.IsNullOrEmpty(Convert.ToString(ldtblFilerecords.Rows[i]["USERDEFINEDFILENAME"])))
                             {
@@ -289,9 +289,9 @@ namespace commonsegregaton
             }
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
-                loLdcommon.gcConn.Dispose();
+                loLdcommon.gcConn?.Dispose();
                 loLdcommon.gcConn = null;
 
             }
