@@ -103,8 +103,8 @@ namespace commonsegregaton
                 }
 
 
-                sw = new StreamWriter(tcFilepath + @"\" + "timeoflogs" + "_" + DateTime.Now.ToString("dd-mm-yy hh-mm-ss") + loLdcommon.gcUserid.Trim() + ".txt");
-                sw.WriteLine(@"Process start at " + DateTime.Now.ToString("dd-mm-yy hh-mm-ss"));
+                sw = new StreamWriter(Path.Combine(doccopypath, "timeoflogs" + "_" + DateTime.Now.ToString("dd-MM-yy HH-mm-ss") + loLdcommon.gcUserid.Trim() + ".txt"));
+                sw.WriteLine(@"Process start at " + DateTime.Now.ToString("dd-MM-yy HH-mm-ss"));
                 DataTable dtClientFundTransfer = new DataTable();
                 if(tnFastmethod==0)
                 {
@@ -113,7 +113,7 @@ namespace commonsegregaton
                 else
                 {
                     dtClientFundTransfer = tblClifundfastexp;
-                    sw.WriteLine(@"After fill xml at  " + DateTime.Now.ToString("dd-mm-yy hh-mm-ss"));
+                    sw.WriteLine(@"After fill xml at  " + DateTime.Now.ToString("dd-MM-yy HH-mm-ss"));
                 }
 
                 if (dtClientFundTransfer.Rows.Count == 0)
@@ -123,6 +123,7 @@ namespace commonsegregaton
                     {
                         loLdcommon.gcConn.Close();
                     }
+                    sw.Close();
                     dtClientFundTransfer?.Dispose();
                     dtClientFundTransfer = null;
                     tblClifundfastexp?.Dispose();
@@ -140,6 +141,7 @@ namespace commonsegregaton
                     {
                         loLdcommon.gcConn.Close();
                     }
+                    sw.Close();
                     return false;
                 }
                 DataTable dtEntFirmnumber = new DataTable();
@@ -163,7 +165,7 @@ namespace commonsegregaton
                 thrFM = new Thread(new ThreadStart(() => Fm(dtdatafastMF, dtresultMF, tdTransactiondate, loLdcommon, tcFilepath, tnTimebasedsegreagation))) { Name = ("MF") };
                 if (dtdatafastMF.Rows.Count != 0)
                     thrFM.Start();
-                sw.WriteLine(@"After fm new In time " + DateTime.Now.ToString("dd-mm-yy hh-mm-ss") + " in rows " + dtdatafastMF.Rows.Count);
+                sw.WriteLine(@"After fm new In time " + DateTime.Now.ToString("dd-MM-yy HH-mm-ss") + " in rows " + dtdatafastMF.Rows.Count);
 
                 Thread thrPE = null;
                 dtClientFundTransfer.DefaultView.RowFilter = "REC_TYPE='" + "SF" + "' and parentcode = '" + "PE" + "'  ";
@@ -173,7 +175,7 @@ namespace commonsegregaton
                 if (dtdatafastPE.Rows.Count != 0)
                     thrPE.Start();
 
-                sw.WriteLine(@"After PE new In time " + DateTime.Now.ToString("dd-mm-yy hh-mm-ss") + " in rows " + dtdatafastPE.Rows.Count);
+                sw.WriteLine(@"After PE new In time " + DateTime.Now.ToString("dd-MM-yy HH-mm-ss") + " in rows " + dtdatafastPE.Rows.Count);
 
 
                 Thread thrMC = null;
@@ -185,7 +187,7 @@ namespace commonsegregaton
                 if (dtdatafastMC.Rows.Count != 0)
                     thrMC.Start();
 
-                sw.WriteLine(@"After MC new In time " + DateTime.Now.ToString("dd-mm-yy hh-mm-ss") + " in rows " + dtdatafastMC.Rows.Count);
+                sw.WriteLine(@"After MC new In time " + DateTime.Now.ToString("dd-MM-yy HH-mm-ss") + " in rows " + dtdatafastMC.Rows.Count);
 
 
                 Thread thrDSK = null;
@@ -197,7 +199,7 @@ namespace commonsegregaton
                     thrDSK.Start();
 
 
-                sw.WriteLine(@"After DSK new In time " + DateTime.Now.ToString("dd-mm-yy hh-mm-ss") + " in rows " + dtdatafastDSK.Rows.Count);
+                sw.WriteLine(@"After DSK new In time " + DateTime.Now.ToString("dd-MM-yy HH-mm-ss") + " in rows " + dtdatafastDSK.Rows.Count);
 
 
                 Thread thrChQr = null;
@@ -208,7 +210,7 @@ namespace commonsegregaton
                 if (dtdatafastChQR.Rows.Count != 0)
                     thrChQr.Start();
 
-                sw.WriteLine(@"After CHQR new In time " + DateTime.Now.ToString("dd-mm-yy hh-mm-ss") + " in rows " + dtdatafastChQR.Rows.Count);
+                sw.WriteLine(@"After CHQR new In time " + DateTime.Now.ToString("dd-MM-yy HH-mm-ss") + " in rows " + dtdatafastChQR.Rows.Count);
                 if (sw != null)
                 {
                     sw.Close();
@@ -238,6 +240,14 @@ namespace commonsegregaton
                     System.Threading.Thread.Sleep(5000);
 
                 }
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
+                {
+                    if (loLdcommon.gcConn.State == ConnectionState.Open)
+                    {
+                        loLdcommon.gcConn.Close();
+                    }
+                    return false;
+                }
 
                 dtEntFirmnumber.Merge(dtresultMF);
                 dtEntFirmnumber.Merge(dtresultDSK);
@@ -266,7 +276,7 @@ namespace commonsegregaton
                     if (Regex.Match(e.StackTrace, @"\s[a-zA-Z]:\\").Index > 0)
                     {
                         // The first file found in the stack trace is the one for the last executed line.
-                        line = Convert.ToInt32((e.StackTrace.Substring(e.StackTrace.IndexOf("In ", 0) + 6)));
+                        int.TryParse(Regex.Match(e.StackTrace, @":line (\d+)").Groups[1].Value, out line);
                     }
                 }
 
@@ -287,10 +297,10 @@ namespace commonsegregaton
             {
                 if (tnFastmethod == 1)
                 {
-                    loLdcommon.moDataadapter.Dispose();
+                    loLdcommon.moDataadapter?.Dispose();
                     loLdcommon.moDataadapter = null;
 
-                    loLdcommon.gcConn.Dispose();
+                    loLdcommon.gcConn?.Dispose();
                     loLdcommon.gcConn = null;
                 }
             }

@@ -239,9 +239,16 @@ namespace commonsegregaton.Tests
 
             Directory.CreateDirectory(Path.Combine(loSpace.gcFolder, "DSK_20250301.txt"));
             ldclasslibrary loFailing = loSpace.Ldcommon();
-            Assert.True(new commonexseg().Clientfundexport(gdDate, loFailing, loSpace.Output, "", out DataTable loNofiles, 0, 1, loTable, 0));
+            Assert.False(new commonexseg().Clientfundexport(gdDate, loFailing, loSpace.Output, "", out DataTable loNofiles, 0, 1, loTable, 0));
             Assert.StartsWith("Error while Exporting '", loFailing.gcErrormessage);
-            Assert.Empty(loNofiles.Rows);
+            Assert.Null(loNofiles);
+            Directory.Delete(Path.Combine(loSpace.gcFolder, "DSK_20250301.txt"));
+
+            ldclasslibrary loTemp = loSpace.Ldcommon();
+            loTemp.gcUserid = "TEMPFOLDERUSER";
+            Assert.True(new commonexseg().Clientfundexport(gdDate, loTemp, "", "", out DataTable loTempfiles, 0, 1, loTable, 0));
+            File.Delete(Path.Combine(Path.GetTempPath(), "DSK_20250301.txt"));
+            File.Delete(Assert.Single(Directory.GetFiles(Path.GetTempPath(), "timeoflogs_*TEMPFOLDERUSER.txt")));
 
             ldclasslibrary loMissing = loSpace.Ldcommon();
             Assert.False(new commonexseg().Clientfundexport(gdDate, loMissing, loSpace.Output, "none.xml", out DataTable loNone, 0, 0, null, 0));
