@@ -2,6 +2,8 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using commonsegregaton;
 using Ldcommon;
 using Oracle.ManagedDataAccess.Client;
@@ -15,12 +17,21 @@ using (OracleConnection loConnection = new OracleConnection("Data Source=" + lcD
 {
     loConnection.Open();
     using OracleCommand loCommand = loConnection.CreateCommand();
-    loCommand.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "segregation.sql"));
-    loCommand.ExecuteNonQuery();
-    loCommand.CommandText = "INSERT INTO EXCHANGECOLLATERAL VALUES ('ABC', 'B1', TO_DATE('2025-03-01','YYYY-MM-DD'), 'NSE', 'CM', 'CASH', 250000);"
-        + "INSERT INTO EXCHANGECOLLATERAL VALUES ('ABC', 'B1', TO_DATE('2025-03-01','YYYY-MM-DD'), 'NSE', 'CM', 'BG', 100000);"
-        + "INSERT INTO EXCHANGECOLLATERAL VALUES ('ABC', 'B2', TO_DATE('2025-03-01','YYYY-MM-DD'), 'BSE', 'FO', 'FD', 75000);";
-    loCommand.ExecuteNonQuery();
+    // Oracle runs one statement a command, without its closing semicolon: the schema is split where a line ends in one.
+    string[] laSchema = Regex.Split(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "segregation.sql")), @";\s*$", RegexOptions.Multiline);
+    foreach (string lcStatement in laSchema.Concat(new[]
+    {
+        "INSERT INTO EXCHANGECOLLATERAL VALUES ('ABC', 'B1', TO_DATE('2025-03-01','YYYY-MM-DD'), 'NSE', 'CM', 'CASH', 250000)",
+        "INSERT INTO EXCHANGECOLLATERAL VALUES ('ABC', 'B1', TO_DATE('2025-03-01','YYYY-MM-DD'), 'NSE', 'CM', 'BG', 100000)",
+        "INSERT INTO EXCHANGECOLLATERAL VALUES ('ABC', 'B2', TO_DATE('2025-03-01','YYYY-MM-DD'), 'BSE', 'FO', 'FD', 75000)"
+    }))
+    {
+        if (lcStatement.Trim() != string.Empty)
+        {
+            loCommand.CommandText = lcStatement;
+            loCommand.ExecuteNonQuery();
+        }
+    }
 }
 
 ldclasslibrary loLdcommon = new ldclasslibrary("Data Source=" + lcDatabase) { gcFirmnumber = "ABC" };

@@ -73,7 +73,7 @@ namespace Ldcommon
             string lcJobno = tdProcessdate.ToString("yyyyMMddHHmmssfff");
             try
             {
-                OracleCommand loCommand = gcConn.CreateCommand();
+                using OracleCommand loCommand = gcConn.CreateCommand();
                 loCommand.CommandText = "INSERT INTO USERIMPORTFILESSTAT (JOBNO, FIRMNUMBER, PROCESSDATE, PROCESSNAME, FILENAME, USERID, IPADDRESS, STATUS, TOTALRECORDS, PROCESSEDRECORDS, FILESIZE, FILETIME, REJECTEDRECORDS, AMOUNT) "
                     + "VALUES (:jobno, :firmnumber, :processdate, :processname, :filename, :userid, :ipaddress, :status, :totalrecords, :processedrecords, :filesize, :filetime, :rejectedrecords, :amount)";
                 loCommand.Parameters.Add("jobno", lcJobno);
@@ -91,7 +91,6 @@ namespace Ldcommon
                 loCommand.Parameters.Add("rejectedrecords", tnRejectedrecords);
                 loCommand.Parameters.Add("amount", tnAmount);
                 loCommand.ExecuteNonQuery();
-                loCommand.Dispose();
                 return lcJobno;
             }
             catch (Exception ex)
