@@ -242,7 +242,6 @@ namespace commonsegregaton.Tests
             Assert.False(new commonexseg().Clientfundexport(gdDate, loFailing, loSpace.Output, "", out DataTable loNofiles, 0, 1, loTable, 0));
             Assert.StartsWith("Error while Exporting '", loFailing.gcErrormessage);
             Assert.Null(loNofiles);
-            Directory.Delete(Path.Combine(loSpace.gcFolder, "DSK_20250301.txt"));
 
             ldclasslibrary loTemp = loSpace.Ldcommon();
             loTemp.gcUserid = "TEMPFOLDERUSER";
