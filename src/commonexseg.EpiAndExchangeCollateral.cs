@@ -18,11 +18,11 @@ namespace commonsegregaton
                 }
                 return null;
             }
-            System.IO.StreamWriter streamWriter = null;
+            System.IO.StreamWriter loExportfile = null;
             string errorstacktrace = string.Empty;
             try
             {
-                string text;
+                string lcFolder;
                 if (!System.IO.File.Exists(tcFilename))
                 {
                     loLdcommon.gcErrormessage = StringTable.Get(547477) + tcFilename.Trim() + StringTable.Get(547494);
@@ -34,21 +34,21 @@ namespace commonsegregaton
                 }
                 if (tcFilepath.Trim() == "")
                 {
-                    text = System.IO.Path.GetTempPath();
+                    lcFolder = System.IO.Path.GetTempPath();
                 }
                 else
                 {
-                    text = tcFilepath.Trim();
+                    lcFolder = tcFilepath.Trim();
                 }
-                if (!System.IO.Directory.Exists(text))
+                if (!System.IO.Directory.Exists(lcFolder))
                 {
                     try
                     {
-                        System.IO.Directory.CreateDirectory(text);
+                        System.IO.Directory.CreateDirectory(lcFolder);
                     }
                     catch (System.Exception ex)
                     {
-                        loLdcommon.gcErrormessage = StringTable.Get(547525) + text + StringTable.Get(547494);
+                        loLdcommon.gcErrormessage = StringTable.Get(547525) + lcFolder + StringTable.Get(547494);
                         loLdcommon.WriteToErrorLog(StringTable.Get(601420), ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, StringTable.Get(17495), errorstacktrace);
                         if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                         {
@@ -57,55 +57,54 @@ namespace commonsegregaton
                         return null;
                     }
                 }
-                System.Data.DataTable dataTable = new System.Data.DataTable();
-                System.Data.XmlReadMode xmlReadMode = dataTable.ReadXml(tcFilename);
-                string text3 = string.Empty;
-                text3 = text + StringTable.Get(601445) + System.DateTime.Now.ToString(StringTable.Get(601470)) + StringTable.Get(547937);
-                int count = dataTable.Rows.Count;
-                int num = 0;
-                streamWriter = new System.IO.StreamWriter(text3);
-                for (int i = 0; i <= dataTable.Rows.Count - 1; i++)
+                System.Data.DataTable loExportxml = new System.Data.DataTable();
+                loExportxml.ReadXml(tcFilename);
+                string lcExportfilename = lcFolder + StringTable.Get(601445) + System.DateTime.Now.ToString(StringTable.Get(601470)) + StringTable.Get(547937);
+                int lnRows = loExportxml.Rows.Count;
+                int lnWritten = 0;
+                loExportfile = new System.IO.StreamWriter(lcExportfilename);
+                for (int i = 0; i <= loExportxml.Rows.Count - 1; i++)
                 {
-                    if (System.Convert.ToDouble(dataTable.Rows[i][StringTable.Get(601499)]) != 0.0)
+                    if (System.Convert.ToDouble(loExportxml.Rows[i][StringTable.Get(601499)]) != 0.0)
                     {
-                        streamWriter.WriteLine(System.Convert.ToString(dataTable.Rows[i][StringTable.Get(451445)]).Trim() + StringTable.Get(601520) + System.Convert.ToDouble(dataTable.Rows[i][StringTable.Get(601499)]).ToString());
-                        num++;
+                        loExportfile.WriteLine(System.Convert.ToString(loExportxml.Rows[i][StringTable.Get(451445)]).Trim() + StringTable.Get(601520) + System.Convert.ToDouble(loExportxml.Rows[i][StringTable.Get(601499)]).ToString());
+                        lnWritten++;
                     }
                 }
-                if (streamWriter != null)
+                if (loExportfile != null)
                 {
-                    streamWriter.Close();
+                    loExportfile.Close();
                 }
-                streamWriter = null;
-                string text4 = loLdcommon.setUserImportFilesstat(System.DateTime.Now, StringTable.Get(601523), text3, StringTable.Get(17495), StringTable.Get(17495), 0, count, num, new System.IO.FileInfo(text3).Length, System.IO.File.GetLastWriteTime(text3), 0, 0.0);
+                loExportfile = null;
+                loLdcommon.setUserImportFilesstat(System.DateTime.Now, StringTable.Get(601523), lcExportfilename, StringTable.Get(17495), StringTable.Get(17495), 0, lnRows, lnWritten, new System.IO.FileInfo(lcExportfilename).Length, System.IO.File.GetLastWriteTime(lcExportfilename), 0, 0.0);
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
                     loLdcommon.gcConn.Close();
                 }
-                if (dataTable != null && dataTable.Rows != null)
+                if (loExportxml != null && loExportxml.Rows != null)
                 {
-                    dataTable.Rows.Clear();
+                    loExportxml.Rows.Clear();
                 }
-                dataTable.Dispose();
-                return text3;
+                loExportxml.Dispose();
+                return lcExportfilename;
             }
-            catch (System.Exception ex2)
+            catch (System.Exception ex)
             {
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
                     loLdcommon.gcConn.Close();
                 }
-                if (streamWriter != null)
+                if (loExportfile != null)
                 {
-                    streamWriter.Close();
+                    loExportfile.Close();
                 }
-                string text5 = string.Empty;
-                if (System.Text.RegularExpressions.Regex.IsMatch(ex2.StackTrace, StringTable.Get(485256)) && System.Text.RegularExpressions.Regex.Match(ex2.StackTrace, StringTable.Get(485256)).Index > 0)
+                string lcErrorline = string.Empty;
+                if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, StringTable.Get(485256)) && System.Text.RegularExpressions.Regex.Match(ex.StackTrace, StringTable.Get(485256)).Index > 0)
                 {
-                    text5 = System.Convert.ToString(ex2.StackTrace.Substring(ex2.StackTrace.IndexOf(StringTable.Get(485267), 0) + 6));
+                    lcErrorline = ex.StackTrace.Substring(ex.StackTrace.IndexOf(StringTable.Get(485267), 0) + 6);
                 }
-                loLdcommon.gcErrormessage = StringTable.Get(485280) + ex2.Message + System.Environment.NewLine + StringTable.Get(485327) + System.Reflection.MethodBase.GetCurrentMethod().Name + StringTable.Get(583145) + text5;
-                loLdcommon.WriteToErrorLog(System.Reflection.MethodBase.GetCurrentMethod().Name, ex2.StackTrace, loLdcommon.gcErrormessage, "", StringTable.Get(17495), errorstacktrace);
+                loLdcommon.gcErrormessage = StringTable.Get(485280) + ex.Message + System.Environment.NewLine + StringTable.Get(485327) + System.Reflection.MethodBase.GetCurrentMethod().Name + StringTable.Get(583145) + lcErrorline;
+                loLdcommon.WriteToErrorLog(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, "", StringTable.Get(17495), errorstacktrace);
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
                     loLdcommon.gcConn.Close();
@@ -140,71 +139,71 @@ namespace commonsegregaton
                     }
                     return null;
                 }
-                string text = string.Empty;
-                string text2 = string.Empty;
+                string lcBranchcodes = string.Empty;
+                string lcBranchdealers = string.Empty;
                 if (loLdcommon.gcBranchid.Substring(0, 1) == StringTable.Get(406) && loLdcommon.gcBranchid != StringTable.Get(409))
                 {
                     if (loLdcommon.gnSubho == 1)
                     {
-                        text = StringTable.Get(420);
+                        lcBranchcodes = StringTable.Get(420);
                         for (int i = 0; i <= loLdcommon.gaSubbranchho.Length - 1; i++)
                         {
-                            text = text + StringTable.Get(601544) + loLdcommon.gaSubbranchho[i] + StringTable.Get(466);
+                            lcBranchcodes = lcBranchcodes + StringTable.Get(601544) + loLdcommon.gaSubbranchho[i] + StringTable.Get(466);
                             if (i + 1 <= loLdcommon.gaSubbranchho.Length - 1)
                             {
                                 if (loLdcommon.gaSubbranchho[i + 1].Trim() != string.Empty)
                                 {
-                                    text += StringTable.Get(471);
+                                    lcBranchcodes += StringTable.Get(471);
                                 }
                                 else
                                 {
-                                    text += StringTable.Get(480);
+                                    lcBranchcodes += StringTable.Get(480);
                                     break;
                                 }
                             }
                         }
                         if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1)
                         {
-                            text2 += StringTable.Get(420);
+                            lcBranchdealers += StringTable.Get(420);
                             for (int i = 0; i <= loLdcommon.gaSubbranchcode.Length - 1; i++)
                             {
                                 if (loLdcommon.gnFamilyfilter == 1)
                                 {
-                                    text2 = text2 + StringTable.Get(483) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
+                                    lcBranchdealers = lcBranchdealers + StringTable.Get(483) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
                                 }
                                 else if (loLdcommon.gnSubFamilyfilter == 1)
                                 {
-                                    text2 = text2 + StringTable.Get(516) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
+                                    lcBranchdealers = lcBranchdealers + StringTable.Get(516) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
                                 }
                                 else if (loLdcommon.gnDealerfilter == 1)
                                 {
-                                    text2 = text2 + StringTable.Get(555) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
+                                    lcBranchdealers = lcBranchdealers + StringTable.Get(555) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
                                 }
                                 else if (loLdcommon.gnCurDealerfilter == 1)
                                 {
-                                    text2 = text2 + StringTable.Get(596) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
+                                    lcBranchdealers = lcBranchdealers + StringTable.Get(596) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
                                 }
                                 else if (loLdcommon.gnTeamleaderfilter == 1)
                                 {
-                                    text2 = text2 + StringTable.Get(645) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
+                                    lcBranchdealers = lcBranchdealers + StringTable.Get(645) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
                                 }
                                 else if (loLdcommon.gnIntroducerfilter == 1)
                                 {
-                                    text2 = text2 + StringTable.Get(688) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
+                                    lcBranchdealers = lcBranchdealers + StringTable.Get(688) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
                                 }
                                 else
                                 {
-                                    text2 = text2 + StringTable.Get(739) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
+                                    lcBranchdealers = lcBranchdealers + StringTable.Get(739) + loLdcommon.gaSubbranchcode[i] + StringTable.Get(466);
                                 }
                                 if (i + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                 {
                                     if (loLdcommon.gaSubbranchcode[i + 1].Trim() != string.Empty)
                                     {
-                                        text2 += StringTable.Get(471);
+                                        lcBranchdealers += StringTable.Get(471);
                                     }
                                     else
                                     {
-                                        text2 += StringTable.Get(480);
+                                        lcBranchdealers += StringTable.Get(480);
                                         break;
                                     }
                                 }
@@ -213,10 +212,10 @@ namespace commonsegregaton
                     }
                     else
                     {
-                        text = StringTable.Get(601585) + loLdcommon.gcBranchcode + StringTable.Get(466);
+                        lcBranchcodes = StringTable.Get(601585) + loLdcommon.gcBranchcode + StringTable.Get(466);
                     }
                 }
-                System.Data.DataTable dataTable = new System.Data.DataTable();
+                System.Data.DataTable loCollateral = new System.Data.DataTable();
                 errorstacktrace = string.Empty;
                 errorstacktrace += StringTable.Get(601634);
                 errorstacktrace += StringTable.Get(601695);
@@ -242,7 +241,7 @@ namespace commonsegregaton
                 errorstacktrace += StringTable.Get(602449);
                 errorstacktrace += StringTable.Get(602522);
                 errorstacktrace += StringTable.Get(602633);
-                errorstacktrace = errorstacktrace + StringTable.Get(35208) + loLdcommon.gcFirmnumber + StringTable.Get(466) + text;
+                errorstacktrace = errorstacktrace + StringTable.Get(35208) + loLdcommon.gcFirmnumber + StringTable.Get(466) + lcBranchcodes;
                 errorstacktrace = errorstacktrace + StringTable.Get(602736) + tdTransactiondate.ToString(StringTable.Get(6507)) + StringTable.Get(6528);
                 errorstacktrace += StringTable.Get(602819);
                 errorstacktrace += StringTable.Get(602926);
@@ -296,23 +295,23 @@ namespace commonsegregaton
                 errorstacktrace = errorstacktrace + StringTable.Get(607726) + loLdcommon.gcFirmnumber + StringTable.Get(466);
                 errorstacktrace += StringTable.Get(607835);
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(errorstacktrace, loLdcommon.gcConn);
-                int num = loLdcommon.moDataadapter.Fill(dataTable);
+                loLdcommon.moDataadapter.Fill(loCollateral);
                 loLdcommon.gcErrormessage = StringTable.Get(485249);
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
                     loLdcommon.gcConn.Close();
                 }
                 errorstacktrace = null;
-                return dataTable;
+                return loCollateral;
             }
             catch (System.Exception ex)
             {
-                int num2 = 0;
+                int lnErrorline = 0;
                 if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, StringTable.Get(485256)) && System.Text.RegularExpressions.Regex.Match(ex.StackTrace, StringTable.Get(485256)).Index > 0)
                 {
-                    num2 = System.Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf(StringTable.Get(485267), 0) + 6));
+                    lnErrorline = System.Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf(StringTable.Get(485267), 0) + 6));
                 }
-                loLdcommon.gcErrormessage = StringTable.Get(485280) + ex.Message + System.Environment.NewLine + StringTable.Get(485327) + System.Reflection.MethodBase.GetCurrentMethod().Name + StringTable.Get(485346) + num2.ToString();
+                loLdcommon.gcErrormessage = StringTable.Get(485280) + ex.Message + System.Environment.NewLine + StringTable.Get(485327) + System.Reflection.MethodBase.GetCurrentMethod().Name + StringTable.Get(485346) + lnErrorline.ToString();
                 loLdcommon.WriteToErrorLog(StringTable.Get(607892), ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid + loLdcommon.gcLoginipaddress, errorstacktrace);
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
