@@ -46,10 +46,8 @@ namespace commonsegregaton
                         {
                             if (loLdcommon.gnSubho == 1)
                             {
-                                int i = 1;
                                 lcBranchcodes = Localization.GetStringRT(420);
-                                i = 0;
-                                for (i = 0; i <= loLdcommon.gaSubbranchho.Length - 1; i++)
+                                for (int i = 0; i <= loLdcommon.gaSubbranchho.Length - 1; i++)
                                 {
                                     lcBranchcodes = lcBranchcodes + Localization.GetStringRT(433) + loLdcommon.gaSubbranchho[i] + Localization.GetStringRT(466);
 
@@ -68,10 +66,8 @@ namespace commonsegregaton
                                 }
                                 if (loLdcommon.gnFamilyfilter == 1 | loLdcommon.gnSubFamilyfilter == 1 | loLdcommon.gnDealerfilter == 1 | loLdcommon.gnTeamleaderfilter == 1 | loLdcommon.gnIntroducerfilter == 1 | loLdcommon.gnRelationshipfilter == 1 | loLdcommon.gnCurDealerfilter == 1)
                                 {
-                                    i = 0;
                                     lcBranchdealers += Localization.GetStringRT(420);
-                                    i = 0;
-                                    for (i = 0; i <= loLdcommon.gaSubbranchcode.Length - 1; i++)
+                                    for (int i = 0; i <= loLdcommon.gaSubbranchcode.Length - 1; i++)
                                     {
                                         if (loLdcommon.gnFamilyfilter == 1)
                                             lcBranchdealers = lcBranchdealers + Localization.GetStringRT(483) + loLdcommon.gaSubbranchcode[i] + Localization.GetStringRT(466);
@@ -112,16 +108,14 @@ namespace commonsegregaton
                         }
                     }
 
-                DataTable dtpurchase = new DataTable();
+                DataTable dtClients = new DataTable();
                 strsql = Localization.GetStringRT(960);
                 strsql += Localization.GetStringRT(1017);
                 strsql += Localization.GetStringRT(1032);
                 loLdcommon.moDataadapter = new OracleDataAdapter(strsql, loLdcommon.gcConn);
-                loLdcommon.moDataadapter.Fill(dtpurchase);
+                loLdcommon.moDataadapter.Fill(dtClients);
                 
-                int _clientcount = dtpurchase.Rows.Count;
-
-                DataTable dtHolidays = new DataTable();
+                DataTable dtReceipts = new DataTable();
                 strsql = string.Empty;
                 strsql += Localization.GetStringRT(461134);
                 strsql += Localization.GetStringRT(434735);
@@ -489,7 +483,7 @@ namespace commonsegregaton
                 strsql += Localization.GetStringRT(547323);
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(strsql, loLdcommon.gcConn);
-                loLdcommon.moDataadapter.Fill(dtHolidays);
+                loLdcommon.moDataadapter.Fill(dtReceipts);
 
                 loLdcommon.gcErrormessage = Localization.GetStringRT(485249);
 
@@ -497,14 +491,14 @@ namespace commonsegregaton
                 {
                     loLdcommon.gcConn.Close();
                 }
-                if (dtpurchase != null)
+                if (dtClients != null)
                 {
-                    dtpurchase.Dispose();
+                    dtClients.Dispose();
                 }
-                dtpurchase = null;
+                dtClients = null;
                 strsql = null;
 
-                return dtHolidays;
+                return dtReceipts;
 
             }
 
