@@ -43,9 +43,8 @@ namespace commonsegregaton
                     {
                         if (loLdcommon.gnSubho == 1)
                         {
-                            int i = 1;
                             lcBranch = " AND BRANCH_CODE IN (";
-                            for (i = 0; i <= loLdcommon.gaSubbranchho.Length - 1; i++)
+                            for (int i = 0; i <= loLdcommon.gaSubbranchho.Length - 1; i++)
                             {
                                 lcBranch = lcBranch + "'" + loLdcommon.gaSubbranchho[i] + "'";
                                 if (i + 1 <= loLdcommon.gaSubbranchho.Length - 1)
@@ -63,9 +62,8 @@ namespace commonsegregaton
                             }
                             if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1)
                             {
-                                i = 0;
                                 lcSubbranchcode += " AND BRANCH_CODE IN (";
-                                for (i = 0; i <= loLdcommon.gaSubbranchcode.Length - 1; i++)
+                                for (int i = 0; i <= loLdcommon.gaSubbranchcode.Length - 1; i++)
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
@@ -321,13 +319,13 @@ namespace commonsegregaton
                     lcSqlcmd += "GROUP BY BRANCH_CODE,INSTRUMENT_CODE,PRODUCT_CODE,CATEGORY, 0, -5,'NA',CM_CODE,NVL(BEN_CODE,' ') ";
                 }
                 lcSqlcmd = "SELECT * FROM (" + lcSqlcmd + ") WHERE 1 = 1" + lcBranch + lcSubbranchcode;
-                loLdcommon.moDataadapter = new OracleDataAdapter(@lcSqlcmd, loLdcommon.gcConn);
+                loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlcmd, loLdcommon.gcConn);
                 if (tnIntradayshortage != 0)
                 {
                     loLdcommon.moDataadapter.SelectCommand.BindByName = true;
                     loLdcommon.moDataadapter.SelectCommand.Parameters.Add("CMCODE", OracleDbType.Varchar2).Value = (object)tcCmccode ?? DBNull.Value;
                 }
-                int lcount = loLdcommon.moDataadapter.Fill(loDatatable);
+                loLdcommon.moDataadapter.Fill(loDatatable);
                 if (loDatatable.Rows.Count == 0)
                 {
                     loLdcommon.gcErrormessage = "No More Records To Process To Shortages Enquiry.";
@@ -354,15 +352,15 @@ namespace commonsegregaton
                 {
                     loLdcommon.gcConn.Close();
                 }
-                string methodname = String.Empty;
+                string lcLinenumber = String.Empty;
                 if (Regex.IsMatch(ex.StackTrace, "([0-9][0-9][0-9])"))
                 {
                     if (Regex.Match(ex.StackTrace, "([0-9][0-9][0-9])").Index > 0)
                     {
-                        methodname = Convert.ToString(ex.StackTrace.Substring(ex.StackTrace.IndexOf("line", 0) + 5));
+                        lcLinenumber = ex.StackTrace.Substring(ex.StackTrace.IndexOf("line", 0) + 5);
                     }
                 }
-                loLdcommon.gcErrormessage = "Error trace = " + ex.Message + Environment.NewLine + "Error occured in " + MethodBase.GetCurrentMethod().Name + " at line no " + methodname;
+                loLdcommon.gcErrormessage = "Error trace = " + ex.Message + Environment.NewLine + "Error occured in " + MethodBase.GetCurrentMethod().Name + " at line no " + lcLinenumber;
                 loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, "", "DB", lcSqlcmd);
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                 {
