@@ -14,9 +14,9 @@ namespace commonsegregaton
     {
         public Boolean bod_Segregationexport(DateTime tdTransactiondate, ldclasslibrary loLdcommon, string tcFilepath, string tcFilename, out DataTable tblExportfile)
         {
-            string tlcComputername = string.Empty;
+            string tlcFormat = string.Empty;
             System.IO.StreamWriter loExportfile = null;
-            string tlcFromession = string.Empty;
+            string tlcSql = string.Empty;
             tblExportfile = null;
             try
             {
@@ -56,7 +56,7 @@ namespace commonsegregaton
                 {
                     try
                     {
-                        DirectoryInfo Dirinfo = Directory.CreateDirectory(tlcExportfileDirectoryname);
+                        Directory.CreateDirectory(tlcExportfileDirectoryname);
                     }
                     catch (Exception e)
                     {
@@ -66,12 +66,12 @@ namespace commonsegregaton
                         {
                             if (Regex.Match(stkTrace, @"\d" + @"\d\d\d\d\d" + Environment.NewLine).Index > 0)
                             {
-                                tcErrlineno = Convert.ToString(stkTrace.Substring(stkTrace.IndexOf(@"\d" + @"\d\d\d\d\d" + Environment.NewLine, 0)+6));
+                                tcErrlineno = stkTrace.Substring(stkTrace.IndexOf(@"\d" + @"\d\d\d\d\d" + Environment.NewLine, 0)+6);
 
                             }
                         }
                         loLdcommon.gcErrormessage = "Directory " + tlcExportfileDirectoryname + " does not exist";
-                        loLdcommon.WriteToErrorLog("Segregationexport", e.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, "000", tlcFromession);
+                        loLdcommon.WriteToErrorLog("Segregationexport", e.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, "000", tlcSql);
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
                         {
                             loLdcommon.gcConn.Close();
@@ -83,12 +83,12 @@ namespace commonsegregaton
 
                 DataTable tblExportlist = new DataTable();
 
-                tlcFromession = "SELECT EXFILENAME FROM EXPORTFILELIST";
-                loLdcommon.moDataadapter = new OracleDataAdapter(tlcFromession, loLdcommon.gcConn);
-                int cnt = loLdcommon.moDataadapter.Fill(tblExportlist);
+                tlcSql = "SELECT EXFILENAME FROM EXPORTFILELIST";
+                loLdcommon.moDataadapter = new OracleDataAdapter(tlcSql, loLdcommon.gcConn);
+                loLdcommon.moDataadapter.Fill(tblExportlist);
 
                 DataTable loExportxml = new DataTable();
-                System.Data.XmlReadMode xrExport = loExportxml.ReadXml(tcFilename);
+                loExportxml.ReadXml(tcFilename);
                 if (loExportxml.Rows.Count == 0)
                 {
                     loLdcommon.gcErrormessage = "File " + tcFilename.Trim() + " does not have any data.Insert data in table";
@@ -120,23 +120,23 @@ namespace commonsegregaton
                 string tlcExportfilename = Convert.ToString(loExportxml.Rows[0]["exfilename"]);
                 string tlcSubsriber = Convert.ToString(loExportxml.Rows[0]["subscribername"]).Trim();
                 string tlcFormatid = Convert.ToString(loExportxml.Rows[0]["formatid"]);
-                short tnLinecounter = 1;
+                short tlnFilecounter = 1;
                 if (Convert.ToString(loExportxml.Rows[0]["subscribername"]).Trim().Trim()=="HEM")
                 {
-                    tcFilenamefullpath =tlcExportfileDirectoryname +  "\\" + Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0') + ".txt";
+                    tcFilenamefullpath =tlcExportfileDirectoryname +  "\\" + Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(4, '0') + ".txt";
 
                 }
                 else if (Convert.ToString(loExportxml.Rows[0]["subscribername"]).Trim() =="SMC")
                 {
-                    tcFilenamefullpath = tlcExportfileDirectoryname + "\\" + Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(3, '0');
+                    tcFilenamefullpath = tlcExportfileDirectoryname + "\\" + Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(3, '0');
                 }
                 else if (Convert.ToString(loExportxml.Rows[0]["subscribername"]).Trim() == "UAT")
                 {
-                    tcFilenamefullpath = tlcExportfileDirectoryname + "\\" + Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0') + ".txt";
+                    tcFilenamefullpath = tlcExportfileDirectoryname + "\\" + Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(4, '0') + ".txt";
                 }
                 else
                 {
-                    tcFilenamefullpath = Path.Combine(tlcExportfileDirectoryname, Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0'));
+                    tcFilenamefullpath = Path.Combine(tlcExportfileDirectoryname, Convert.ToString(loExportxml.Rows[0]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(4, '0'));
                 }
                 if (File.Exists(tcFilenamefullpath) == true)
                 {
@@ -164,28 +164,28 @@ namespace commonsegregaton
                             { loExportfile.Close(); }
                             if (tlcExportfilename != Convert.ToString(loExportxml.Rows[tlnI]["exfilename"]) || tlcSubsriber != Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim())
                             {
-                                tnLinecounter = 0;
+                                tlnFilecounter = 0;
                             }
                             tlcSubsriber = Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim();
                             tlcExportfilename = Convert.ToString(loExportxml.Rows[tlnI]["exfilename"]);
                             tlcFormatid = Convert.ToString(loExportxml.Rows[tlnI]["formatid"]);
-                            string str = loLdcommon.setUserImportFilesstat(DateTime.Now, "Exportimegenricsegregation", tcFilenamefullpath, "000", "000", 0, tlnRecs, tlnTotrecs, new FileInfo(tcFilenamefullpath).Length, System.IO.File.GetLastWriteTime(tcFilenamefullpath), 0, 0);
-                            tnLinecounter = (short)(tnLinecounter + 1);
+                            loLdcommon.setUserImportFilesstat(DateTime.Now, "Exportimegenricsegregation", tcFilenamefullpath, "000", "000", 0, tlnRecs, tlnTotrecs, new FileInfo(tcFilenamefullpath).Length, System.IO.File.GetLastWriteTime(tcFilenamefullpath), 0, 0);
+                            tlnFilecounter = (short)(tlnFilecounter + 1);
                             if (Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim().Trim() == "HEM")
                             {
-                                tcFilenamefullpath = tlcExportfileDirectoryname +  "\\"  + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0') + ".txt";
+                                tcFilenamefullpath = tlcExportfileDirectoryname +  "\\"  + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(4, '0') + ".txt";
                             }
                             else if (Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim() == "SMC")
                             {
-                                tcFilenamefullpath = tlcExportfileDirectoryname +  "\\"  + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(3, '0');
+                                tcFilenamefullpath = tlcExportfileDirectoryname +  "\\"  + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(3, '0');
                             }
                             else if (Convert.ToString(loExportxml.Rows[tlnI]["subscribername"]).Trim() == "UAT")
                             {
-                                tcFilenamefullpath = tlcExportfileDirectoryname + "\\" + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0') + ".txt";
+                                tcFilenamefullpath = tlcExportfileDirectoryname + "\\" + Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(4, '0') + ".txt";
                             }
                             else
                             {
-                                tcFilenamefullpath = Path.Combine(tlcExportfileDirectoryname, Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tnLinecounter.ToString().PadLeft(4, '0'));
+                                tcFilenamefullpath = Path.Combine(tlcExportfileDirectoryname, Convert.ToString(loExportxml.Rows[tlnI]["destfile"]).Trim() + "_" + tdTransactiondate.ToString("ddMMyy") + "_" + tlcSubsriber.Trim() + "_" + tlcExportfilename.Trim() + "_" + tlcFormatid.Trim() + "_" + tlnFilecounter.ToString().PadLeft(4, '0'));
                             }
                             if (File.Exists(tcFilenamefullpath) == true)
                             {
@@ -207,7 +207,7 @@ namespace commonsegregaton
                         loExportxml.Rows[tlnI]["amount"] = 0;
                         if (Convert.ToDouble(loExportxml.Rows[tlnI]["amount"]) != 0 || Convert.ToString(loExportxml.Rows[tlnI]["sequence"]).Trim() == "999")
                         {
-                            tlcComputername = Convert.ToString(loExportxml.Rows[tlnI]["format"]).Trim();
+                            tlcFormat = Convert.ToString(loExportxml.Rows[tlnI]["format"]).Trim();
                             if (string.IsNullOrEmpty(Convert.ToString(loExportxml.Rows[tlnI]["voucherno"])))
                             loExportxml.Rows[tlnI]["voucherno"] = "000";
                             if (string.IsNullOrEmpty(Convert.ToString(loExportxml.Rows[tlnI]["serialno"])))
@@ -232,7 +232,7 @@ namespace commonsegregaton
                 }
                 loExportfile?.Dispose();
                 loExportfile = null;
-                tlcFromession = null;
+                tlcSql = null;
                 tblExportlist?.Dispose();
                 tblExportlist = null;
                 loSetupparmeters?.Dispose();
@@ -241,7 +241,7 @@ namespace commonsegregaton
                 loExportxml?.Dispose();
                 loExportxml = null;
                 loDr = null;
-                string str1 = loLdcommon.setUserImportFilesstat(DateTime.Now, "Exportimegenricsegregation", tcFilenamefullpath, "000", "000", 0, tlnRecs,tlnTotrecs , new FileInfo(tcFilenamefullpath).Length, System.IO.File.GetLastWriteTime(tcFilenamefullpath), 0, 0);
+                loLdcommon.setUserImportFilesstat(DateTime.Now, "Exportimegenricsegregation", tcFilenamefullpath, "000", "000", 0, tlnRecs,tlnTotrecs , new FileInfo(tcFilenamefullpath).Length, System.IO.File.GetLastWriteTime(tcFilenamefullpath), 0, 0);
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                 {
                     loLdcommon.gcConn.Close();
@@ -267,8 +267,8 @@ namespace commonsegregaton
                 {
                     loLdcommon.gcConn.Close();
                 }
-                loLdcommon.WriteToErrorLog("Exportimegenricsegregation","Importfile:" + tlcComputername + "  On line no Insert file" ,loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, (loLdcommon.gcUserid +loLdcommon.gcLoginipaddress) , tlcFromession);
-                loLdcommon.WriteToErrorLog("Exportimegenricsegregation", ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber,  (loLdcommon.gcUserid + loLdcommon.gcLoginipaddress), tlcFromession);
+                loLdcommon.WriteToErrorLog("Exportimegenricsegregation","Importfile:" + tlcFormat + "  On line no Insert file" ,loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, (loLdcommon.gcUserid +loLdcommon.gcLoginipaddress) , tlcSql);
+                loLdcommon.WriteToErrorLog("Exportimegenricsegregation", ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber,  (loLdcommon.gcUserid + loLdcommon.gcLoginipaddress), tlcSql);
                 return false;
             }
             finally
