@@ -32,7 +32,7 @@ namespace commonsegregaton
                 }
             }
 
-            StreamWriter moStreamreader = null;
+            StreamWriter loExportfile = null;
             string lcLogfile = string.Empty;
             try
             {
@@ -60,7 +60,7 @@ namespace commonsegregaton
                 {
                     try
                     {
-                        DirectoryInfo loDir = Directory.CreateDirectory(lcExportpath);
+                        Directory.CreateDirectory(lcExportpath);
                     }
                     catch (Exception e)
                     {
@@ -69,7 +69,7 @@ namespace commonsegregaton
                         {
                             if (Regex.Match(e.StackTrace, "at System").Index > 0)
                             {
-                                lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
+                                lcMethodAtRuntime = e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3);
                             }
                         }
 
@@ -93,7 +93,7 @@ namespace commonsegregaton
                 int lnRowscompleted;
                 lnNoofrecords = loSapdatatable.Rows.Count;
                 lnRowscompleted = 0;
-                moStreamreader = new StreamWriter(lcOutputfilename);
+                loExportfile = new StreamWriter(lcOutputfilename);
 
                 for (int i = 0; i <= loSapdatatable.Rows.Count - 1; i++)
                 {
@@ -102,7 +102,7 @@ namespace commonsegregaton
 
 
 
-                        moStreamreader.WriteLine(Convert.ToDateTime(loSapdatatable.Rows[i]["BILLINGMONTH"]).ToString("yyyyMMdd")
+                        loExportfile.WriteLine(Convert.ToDateTime(loSapdatatable.Rows[i]["BILLINGMONTH"]).ToString("yyyyMMdd")
                             + "|"
                             + "D"
                             + "|" 
@@ -131,14 +131,14 @@ namespace commonsegregaton
                     }
                 }
 
-                if (moStreamreader != null)
+                if (loExportfile != null)
                 {
-                    moStreamreader.Close();
+                    loExportfile.Close();
                 }
 
-                string lcStatus = loLdcommon.setUserImportFilesstat(DateTime.Now, "acomexport", lcOutputfilename, "", "", 0, lnNoofrecords, lnRowscompleted, new FileInfo(lcOutputfilename).Length, System.IO.File.GetLastWriteTime(lcOutputfilename), 0, 0);
-                moStreamreader.Dispose();
-                moStreamreader = null;
+                loLdcommon.setUserImportFilesstat(DateTime.Now, "acomexport", lcOutputfilename, "", "", 0, lnNoofrecords, lnRowscompleted, new FileInfo(lcOutputfilename).Length, System.IO.File.GetLastWriteTime(lcOutputfilename), 0, 0);
+                loExportfile.Dispose();
+                loExportfile = null;
                 loSapdatatable?.Rows?.Clear();
                 loSapdatatable?.Dispose();
                 loSapdatatable = null;
@@ -154,19 +154,19 @@ namespace commonsegregaton
                 {
                     loLdcommon.gcConn.Close();
                 }
-                if (moStreamreader != null)
+                if (loExportfile != null)
                 {
-                    moStreamreader.Close();
+                    loExportfile.Close();
                 }
-                moStreamreader?.Dispose();
-                moStreamreader = null;
+                loExportfile?.Dispose();
+                loExportfile = null;
                 string lcMethodAtRuntime = string.Empty;
 
                 if (Regex.IsMatch(e.StackTrace, "at System"))
                 {
                     if (Regex.Match(e.StackTrace, "at System").Index > 0)
                     {
-                        lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
+                        lcMethodAtRuntime = e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3);
                     }
                 }
                 loLdcommon.gcErrormessage = "Error : " + e.Message + Environment.NewLine + "Method  Name: " + MethodInfo.GetCurrentMethod().Name + " \n " + lcMethodAtRuntime;
@@ -210,7 +210,7 @@ namespace commonsegregaton
                     return null;
                 }
             }
-            StreamWriter moStreamreader = null;
+            StreamWriter loExportfile = null;
             string lcLogfile = string.Empty;
             try
             {
@@ -238,7 +238,7 @@ namespace commonsegregaton
                 {
                     try
                     {
-                        DirectoryInfo loDir = Directory.CreateDirectory(lcExportpath);
+                        Directory.CreateDirectory(lcExportpath);
                     }
                     catch (Exception e)
                     {
@@ -247,7 +247,7 @@ namespace commonsegregaton
                         {
                             if (Regex.Match(e.StackTrace, "at System").Index > 0)
                             {
-                                lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
+                                lcMethodAtRuntime = e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3);
                             }
                         }
 
@@ -271,7 +271,7 @@ namespace commonsegregaton
                 int lnRowscompleted;
                 lnNoofrecords = loSapdatatable.Rows.Count;
                 lnRowscompleted = 0;
-                moStreamreader = new StreamWriter(lcOutputfilename);
+                loExportfile = new StreamWriter(lcOutputfilename);
 
                 for (int i = 0; i <= loSapdatatable.Rows.Count - 1; i++)
                 {
@@ -280,7 +280,7 @@ namespace commonsegregaton
 
 
 
-                        moStreamreader.WriteLine(Convert.ToDateTime(loSapdatatable.Rows[i]["BILLINGMONTH"]).ToString("yyyyMMdd")
+                        loExportfile.WriteLine(Convert.ToDateTime(loSapdatatable.Rows[i]["BILLINGMONTH"]).ToString("yyyyMMdd")
                             + "|"
                             + (Convert.ToDouble(loSapdatatable.Rows[i]["SAMAZIID"]) == 99 ? "" : Convert.ToString(loSapdatatable.Rows[i]["SAMAZIID"]))
                             + "|"
@@ -310,14 +310,14 @@ namespace commonsegregaton
 
                 }
 
-                if (moStreamreader != null)
+                if (loExportfile != null)
                 {
-                    moStreamreader.Close();
+                    loExportfile.Close();
                 }
 
-                string lcStatus = loLdcommon.setUserImportFilesstat(DateTime.Now, "sa04exportimport", lcOutputfilename, "", "", 0, lnNoofrecords, lnRowscompleted, new FileInfo(lcOutputfilename).Length, System.IO.File.GetLastWriteTime(lcOutputfilename), 0, 0);
-                moStreamreader?.Dispose();
-                moStreamreader = null;
+                loLdcommon.setUserImportFilesstat(DateTime.Now, "sa04exportimport", lcOutputfilename, "", "", 0, lnNoofrecords, lnRowscompleted, new FileInfo(lcOutputfilename).Length, System.IO.File.GetLastWriteTime(lcOutputfilename), 0, 0);
+                loExportfile?.Dispose();
+                loExportfile = null;
                 loSapdatatable?.Rows?.Clear();
                 loSapdatatable?.Dispose();
                 loSapdatatable = null;
@@ -334,9 +334,9 @@ namespace commonsegregaton
                 {
                     loLdcommon.gcConn.Close();
                 }
-                if (moStreamreader != null)
+                if (loExportfile != null)
                 {
-                    moStreamreader.Close();
+                    loExportfile.Close();
                 }
                 string lcMethodAtRuntime = string.Empty;
 
@@ -344,7 +344,7 @@ namespace commonsegregaton
                 {
                     if (Regex.Match(e.StackTrace, "at System").Index > 0)
                     {
-                        lcMethodAtRuntime = Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3));
+                        lcMethodAtRuntime = e.StackTrace.Substring(e.StackTrace.IndexOf("at System", 0) + 3);
                     }
                 }
                 loLdcommon.gcErrormessage = "Error : " + e.Message + Environment.NewLine + "Method  Name: " + MethodInfo.GetCurrentMethod().Name + " \n " + lcMethodAtRuntime;
