@@ -67,7 +67,7 @@ namespace commonsegregaton
                         {
                             if (Regex.Match(exc.StackTrace, @":line(\d+)").Index > 0)
                             {
-                                lcErrorlinenumber = Convert.ToString(exc.StackTrace.Substring(exc.StackTrace.IndexOf(@":line(\d+)", 0) + 6));
+                                lcErrorlinenumber = exc.StackTrace.Substring(exc.StackTrace.IndexOf(@":line(\d+)", 0) + 6);
                             }
                         }
                         loLdcommon.gcErrormessage = "FAILED TO CREATE A FOLDER IN A PATH: FILE PATH ERROR" + '.' + lcFileLocation + " PATH IS NOT EXIST";
@@ -104,7 +104,7 @@ namespace commonsegregaton
                 ldtblFilerecords.DefaultView.Sort = "ACCOUNTGROUP1 ASC,ACCOUNTGROUP2 ASC,ACCOUNTGROUP3 ASC,CUSTOMERDESIGNATION3,CUSTOMERAC";
                 ldtblFilerecords = ldtblFilerecords.DefaultView.ToTable();
 
-                DataTable loTblTemp = loLdcommon.getsetupparameters(1, 5);
+                DataTable loSetupparameters = loLdcommon.getsetupparameters(1, 5);
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -135,11 +135,11 @@ namespace commonsegregaton
                 if (File.Exists(FilePath))
                     File.Delete(FilePath);
                 file = new StreamWriter(FilePath);
-                DataRow filenames = loTblfile.NewRow();
-                filenames["FILENAMES"] = FilePath;
-                loTblfile.Rows.Add(filenames);
-                int rcont = 0; int iCounter = 0;
-                long l_totreccount = 0; long l_totamount = 0;
+                DataRow loFilerow = loTblfile.NewRow();
+                loFilerow["FILENAMES"] = FilePath;
+                loTblfile.Rows.Add(loFilerow);
+                int rcont = 0;
+                long l_totreccount = 0; long l_processedcount = 0;
                 for (int i = 0; i <= ldtblFilerecords.Rows.Count - 1; i++)
                 {
                     if (!string.IsNullOrEmpty(Convert.ToString(ldtblFilerecords.Rows[i]["ACCOUNTGROUP1STATUS"]).Trim()))
@@ -159,8 +159,8 @@ namespace commonsegregaton
                             lcAccountgroup1 = Convert.ToString(ldtblFilerecords.Rows[i]["ACCOUNTGROUP1"]);
                             lcAccountgroup1status = Convert.ToString(ldtblFilerecords.Rows[i]["ACCOUNTGROUP1STATUS"]);
 
-                            string lcJobNo = loLdcommon.setUserImportFilesstat(DateTime.Now, "Excel File export", FilePath, "null",
-                            "null", 0, l_totreccount, l_totamount, new System.IO.FileInfo(FilePath).Length,
+                            loLdcommon.setUserImportFilesstat(DateTime.Now, "Excel File export", FilePath, "null",
+                            "null", 0, l_totreccount, l_processedcount, new System.IO.FileInfo(FilePath).Length,
                             File.GetLastWriteTime(FilePath), 0, 0.00);
                             iCount += 1;
                             if (Convert.ToString(ldtblFilerecords.Rows[i]["USERDEFINEDFILENAME"]).Trim().Trim() == "Cash")
@@ -183,14 +183,13 @@ namespace commonsegregaton
                             if (File.Exists(FilePath))
                                 File.Delete(FilePath);
 
-                            iCounter = 0;
                             rcont = 0;
                             l_totreccount = 0;
-                            l_totamount = 0;
+                            l_processedcount = 0;
                             file = new StreamWriter(FilePath);
-                            filenames = loTblfile.NewRow();
-                            filenames["FILENAMES"] = FilePath;
-                            loTblfile.Rows.Add(filenames);
+                            loFilerow = loTblfile.NewRow();
+                            loFilerow["FILENAMES"] = FilePath;
+                            loTblfile.Rows.Add(loFilerow);
                         }
                         if (string.IsNullOrEmpty(Convert.ToString(ldtblFilerecords.Rows[i]["HEADERVALUE"])))
                         {
@@ -236,9 +235,8 @@ namespace commonsegregaton
                                           ));
                         }
                         rcont = rcont + 1;
-                        iCounter = iCounter + 1;
                         l_totreccount = l_totreccount + 1;
-                        l_totamount = l_totamount + 1;
+                        l_processedcount = l_processedcount + 1;
                     }
                 }
                 tblExportfile = loTblfile.Copy();
@@ -250,9 +248,9 @@ namespace commonsegregaton
                 loTblfile?.Dispose(); loTblfile = null;
                 ldtblFilerecords?.Dispose(); ldtblFilerecords = null;
                 query = null;
-                loTblTemp?.Dispose(); loTblTemp = null; query = null;
-                string lcJobno = loLdcommon.setUserImportFilesstat(DateTime.Now, "Excel File export", FilePath, "null",
-                    "null", 0, l_totreccount, l_totamount, new System.IO.FileInfo(FilePath).Length,
+                loSetupparameters?.Dispose(); loSetupparameters = null; query = null;
+                loLdcommon.setUserImportFilesstat(DateTime.Now, "Excel File export", FilePath, "null",
+                    "null", 0, l_totreccount, l_processedcount, new System.IO.FileInfo(FilePath).Length,
                     File.GetLastWriteTime(FilePath), 0, 0.00);
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                 {
