@@ -19,10 +19,10 @@ namespace commonsegregaton
             DataTable loXmlDataTable;
             List<double> tarrAmountdisbursed;
             List<string> tarrCollateralitemcode;
-            List<string> tarrFirm;
+            List<string> tarrAcctno;
             List<string> tarrOutletcode;
-            List<string> lsLoanApplicationNumbers;
-            List<DateTime> ldexectime;
+            List<string> lsEntrydates;
+            List<DateTime> ldEntrytimes;
             
             List<string> tarrCollateralitemno;
             List<string> tarrAssetcode;
@@ -31,7 +31,7 @@ namespace commonsegregaton
             OracleParameter toParamcollateralitemcode;
             OracleParameter toParamfirm;
             OracleParameter toParamoutletcode;
-            OracleParameter toParamloanAppNo;
+            OracleParameter toParamacctno;
             OracleParameter toParamexecdate;
             OracleParameter toParamexectime;
             OracleParameter toParamcollateralitemno;
@@ -69,10 +69,10 @@ namespace commonsegregaton
 
                 tarrAmountdisbursed = new List<double>();
                 tarrCollateralitemcode = new List<string>();
-                tarrFirm = new List<string>();
+                tarrAcctno = new List<string>();
                 tarrOutletcode = new List<string>();
-                lsLoanApplicationNumbers = new List<string>();
-                ldexectime = new List<DateTime>();
+                lsEntrydates = new List<string>();
+                ldEntrytimes = new List<DateTime>();
                 tarrCollateralitemno = new List<string>();
                 tarrAssetcode = new List<string>();
                 tarrExectime = new List<string>();
@@ -82,7 +82,7 @@ namespace commonsegregaton
                 toParamcollateralitemcode = new OracleParameter("itemcode_p", OracleDbType.Char);
                 toParamfirm = new OracleParameter("firmnumber_p", OracleDbType.Char);
                 toParamoutletcode = new OracleParameter("outletcode_p", OracleDbType.Char);
-                toParamloanAppNo = new OracleParameter("acctno_p", OracleDbType.Char);
+                toParamacctno = new OracleParameter("acctno_p", OracleDbType.Char);
                 toParamexecdate = new OracleParameter("execdate_p", OracleDbType.Char);
                 toParamexectime = new OracleParameter("exectime_p", OracleDbType.Char);
                 toParamcollateralitemno = new OracleParameter("itemno_p", OracleDbType.Char);
@@ -105,11 +105,11 @@ namespace commonsegregaton
                         tarrAmountdisbursed.Add(Convert.ToDouble(loXmlDataTable.Rows[lnCount]["amt_dist"]));
                         tarrCollateralitemcode.Add(Convert.ToString(loXmlDataTable.Rows[lnCount]["item_code"]));
                         tarrAssetcode.Add(Convert.ToString(loXmlDataTable.Rows[lnCount]["New_assetcode"]));
-                        lsLoanApplicationNumbers.Add(Convert.ToString(tdTransactiondate.ToString("dd/MM/yyyy")));
-                        ldexectime.Add(Convert.ToDateTime("1900-01-01"));
+                        lsEntrydates.Add(tdTransactiondate.ToString("dd/MM/yyyy"));
+                        ldEntrytimes.Add(Convert.ToDateTime("1900-01-01"));
                         tarrExectime.Add("0");
                         tarrCollateralitemno.Add("0");
-                        tarrFirm.Add(Convert.ToString(loXmlDataTable.Rows[lnCount]["acctno"]));
+                        tarrAcctno.Add(Convert.ToString(loXmlDataTable.Rows[lnCount]["acctno"]));
                         tarrOutletcode.Add(Convert.ToString(loXmlDataTable.Rows[lnCount]["BRCODE"]));
                     }
                 }
@@ -126,15 +126,15 @@ namespace commonsegregaton
                     lcSql += ",to_date(:execdate_p,'dd/MM/yyyy') ,:amountdisbursed_p ,:assetcode_p ,:exectime_p ,'SYS' ,:itemno_p";
                     lcSql += ")";
                     loCommand.CommandText = lcSql;
-                    loCommand.ArrayBindCount = Convert.ToInt32(tarrCollateralitemcode.Count());
+                    loCommand.ArrayBindCount = tarrCollateralitemcode.Count;
 
                     toParamamountdisb.Value = tarrAmountdisbursed.ToArray();
                     toParamcollateralitemcode.Value = tarrCollateralitemcode.ToArray();
-                    toParamfirm.Value = tarrFirm.ToArray();
+                    toParamfirm.Value = tarrAcctno.ToArray();
                     toParamoutletcode.Value = tarrOutletcode.ToArray();
-                    toParamloanAppNo.Value = tarrAssetcode.ToArray();
-                    toParamexecdate.Value = lsLoanApplicationNumbers.ToArray();
-                    toParamassetcode.Value = ldexectime.ToArray();
+                    toParamacctno.Value = tarrAssetcode.ToArray();
+                    toParamexecdate.Value = lsEntrydates.ToArray();
+                    toParamassetcode.Value = ldEntrytimes.ToArray();
                     toParamexectime.Value = tarrExectime.ToArray();
                     toParamcollateralitemno.Value = tarrCollateralitemno.ToArray();
 
@@ -142,14 +142,14 @@ namespace commonsegregaton
                     loCommand.Parameters.Add(toParamfirm);
                     loCommand.Parameters.Add(toParamoutletcode);
                     loCommand.Parameters.Add(toParamcollateralitemcode);
-                    loCommand.Parameters.Add(toParamloanAppNo);
+                    loCommand.Parameters.Add(toParamacctno);
                     loCommand.Parameters.Add(toParamexecdate);
                     loCommand.Parameters.Add(toParamamountdisb);
                     loCommand.Parameters.Add(toParamassetcode);
                     loCommand.Parameters.Add(toParamexectime);
                     loCommand.Parameters.Add(toParamcollateralitemno);
                     
-                    var result1 = loCommand.ExecuteNonQuery();
+                    loCommand.ExecuteNonQuery();
                     loCommand.Parameters.Clear();
                 }
                 loTran.Commit();
@@ -174,7 +174,7 @@ namespace commonsegregaton
                 toParamcollateralitemcode?.Dispose();
                 toParamfirm?.Dispose();
                 toParamoutletcode?.Dispose();
-                toParamloanAppNo?.Dispose();
+                toParamacctno?.Dispose();
                 toParamexecdate?.Dispose();
                 toParamexectime?.Dispose();
                 toParamcollateralitemno?.Dispose();
@@ -183,45 +183,45 @@ namespace commonsegregaton
                 toParamcollateralitemcode = null;
                 toParamfirm = null;
                 toParamoutletcode = null;
-                toParamloanAppNo = null;
+                toParamacctno = null;
                 toParamexecdate = null;
                 toParamexectime = null;
                 toParamcollateralitemno = null;
                 toParamassetcode = null;
                 tarrAmountdisbursed?.Clear();
                 tarrCollateralitemcode?.Clear();
-                tarrFirm?.Clear();
+                tarrAcctno?.Clear();
                 tarrOutletcode?.Clear();
                 tarrAssetcode?.Clear();
-                lsLoanApplicationNumbers?.Clear();
-                ldexectime?.Clear();
+                lsEntrydates?.Clear();
+                ldEntrytimes?.Clear();
                 tarrExectime?.Clear();
                 tarrCollateralitemno?.Clear();
 
                 tarrAmountdisbursed = null;
                 tarrCollateralitemcode = null;
-                tarrFirm = null;
+                tarrAcctno = null;
                 tarrOutletcode = null;
                 tarrAssetcode = null;
-                lsLoanApplicationNumbers = null;
-                ldexectime = null;
+                lsEntrydates = null;
+                ldEntrytimes = null;
                 tarrExectime = null;
                 tarrCollateralitemno = null;
 
-                return ("True");
+                return "True";
 
             }
 
             catch (Exception ex)
             {
                 if (loTran != null) { loTran.Rollback(); }
-                string StackTracemsg = string.Empty;
+                string lcErrorline = string.Empty;
                 if (Regex.IsMatch(ex.StackTrace, @"\d+"))
 
                     if (Regex.Match(ex.StackTrace, @"\d+").Index > 0)
-                        StackTracemsg = Regex.Match(ex.StackTrace, @"\.cs:line (\d+)").Groups[1].Value;
+                        lcErrorline = Regex.Match(ex.StackTrace, @"\.cs:line (\d+)").Groups[1].Value;
                 loLdcommon.gcErrormessage = "Error while Allocation execution...:  " + ex.Message + System.Environment.NewLine +
-                    "Description : " + System.Reflection.MethodBase.GetCurrentMethod().Name + " at " + StackTracemsg;
+                    "Description : " + System.Reflection.MethodBase.GetCurrentMethod().Name + " at " + lcErrorline;
                 loLdcommon.WriteToErrorLog(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, "", "0", lcSql);
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                 {
