@@ -15,7 +15,7 @@ namespace commonsegregaton {
         {
             string cqsql = string.Empty;
             System.IO.StreamWriter loBcp = null;
-            string cpath_name = string.Empty;
+            string lcSession = string.Empty;
             tblExportfile = null;
 
           
@@ -91,10 +91,10 @@ namespace commonsegregaton {
                 DataTable ldtUploadfile = new DataTable();
                 cqsql = "Select * from lap_params order by Sort29 ";
                 loLdcommon.moDataadapter = new OracleDataAdapter(cqsql, loLdcommon.gcConn);
-                int lnpass = loLdcommon.moDataadapter.Fill(ldtUploadfile);
+                loLdcommon.moDataadapter.Fill(ldtUploadfile);
 
                 DataTable ldtfile = new DataTable();
-                System.Data.XmlReadMode loreadstat = ldtfile.ReadXml(tcFilename);
+                ldtfile.ReadXml(tcFilename);
                 if (ldtfile.Rows.Count == 0)
                 {
                     loLdcommon.gcErrormessage = "File : " + tcFilename.Trim() + " has no records... Unable to process";
@@ -125,7 +125,7 @@ namespace commonsegregaton {
                 ldtfile.DefaultView.Sort = "LOB, Formatby desc";
                 ldtfile = ldtfile.DefaultView.ToTable();
 
-                DataTable ldtPassworddata = loLdcommon.getsetupparameters(1, 5);
+                DataTable ldtSetupparameters = loLdcommon.getsetupparameters(1, 5);
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
@@ -162,9 +162,9 @@ namespace commonsegregaton {
                     System.IO.File.Delete(cvPath);
                 }
                 loBcp = new System.IO.StreamWriter(cvPath);
-                DataRow lnnewRow = ldtUploadfile.NewRow();
-                lnnewRow["filepath"] = cvPath;
-                ldtUploadfile.Rows.Add(lnnewRow);
+                DataRow loNewrow = ldtUploadfile.NewRow();
+                loNewrow["filepath"] = cvPath;
+                ldtUploadfile.Rows.Add(loNewrow);
 
                 int lnrecords = 0;
                 int lnsplitrecords = 0;
@@ -221,9 +221,9 @@ namespace commonsegregaton {
                             lnrecordcount = 0;
                             lnlinecount = 0;
                             loBcp = new System.IO.StreamWriter(cvPath);
-                            lnnewRow = ldtUploadfile.NewRow();
-                            lnnewRow["filepath"] = cvPath;
-                            ldtUploadfile.Rows.Add(lnnewRow);
+                            loNewrow = ldtUploadfile.NewRow();
+                            loNewrow["filepath"] = cvPath;
+                            ldtUploadfile.Rows.Add(loNewrow);
                         }
 
                         if (string.IsNullOrEmpty(System.Convert.ToString(ldtfile.Rows[lnRow]["Subrecordcode"])))
@@ -237,7 +237,7 @@ namespace commonsegregaton {
 
                         if (System.Convert.ToDouble(ldtfile.Rows[lnRow]["Records"]) != 0 || System.Convert.ToString(ldtfile.Rows[lnRow]["Subrecordcode"]).Trim() == "CANCEL")
                         {
-                            cpath_name = System.Convert.ToString(ldtfile.Rows[lnRow]["Session"]).Trim();
+                            lcSession = System.Convert.ToString(ldtfile.Rows[lnRow]["Session"]).Trim();
                             if (string.IsNullOrEmpty(System.Convert.ToString(ldtfile.Rows[lnRow]["Stackname"])))
                             {
                                 ldtfile.Rows[lnRow]["Stackname"] = " ";
@@ -281,10 +281,10 @@ namespace commonsegregaton {
                     loBcp.Dispose();
                     loBcp = null;
                 }
-                if (ldtPassworddata != null)
+                if (ldtSetupparameters != null)
                 {
-                    ldtPassworddata.Dispose();
-                    ldtPassworddata = null;
+                    ldtSetupparameters.Dispose();
+                    ldtSetupparameters = null;
                 }
                 if (ldtUploadfile != null)
                 {
@@ -302,8 +302,8 @@ namespace commonsegregaton {
                 }
 
                 cqsql = null;
-                lnnewRow = null;
-                string lcRetvalue = loLdcommon.setUserImportFilesstat(DateTime.Now, "IMPORTXMLFILE", cvPath, " ", " ", 0, lnrecordcount, lnlinecount, new FileInfo(cvPath).Length, System.IO.File.GetLastWriteTime(cvPath), 0, 0);
+                loNewrow = null;
+                loLdcommon.setUserImportFilesstat(DateTime.Now, "IMPORTXMLFILE", cvPath, " ", " ", 0, lnrecordcount, lnlinecount, new FileInfo(cvPath).Length, System.IO.File.GetLastWriteTime(cvPath), 0, 0);
 
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
@@ -342,7 +342,7 @@ namespace commonsegregaton {
                     loLdcommon.gcConn.Close();
                 }
 
-                loLdcommon.WriteToErrorLog("Error in Segregationexport: ", "Error in process : " + cpath_name + "  records sent to upload", loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid + loLdcommon.gcLoginipaddress, cqsql);
+                loLdcommon.WriteToErrorLog("Error in Segregationexport: ", "Error in process : " + lcSession + "  records sent to upload", loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid + loLdcommon.gcLoginipaddress, cqsql);
                 loLdcommon.WriteToErrorLog("Error in Segregationexport: ", ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid + loLdcommon.gcLoginipaddress, cqsql);
                 return false;
             }
