@@ -74,13 +74,10 @@ namespace commonsegregaton
                 {
                     try
                     {
-                        DirectoryInfo di = Directory.CreateDirectory(doccopypath);
+                        Directory.CreateDirectory(doccopypath);
                     }
                     catch (Exception e)
                     {
-                        string fine = string.Empty;
-
-
                         // Find the first file path in the stack trace.
                         if (Regex.IsMatch(e.StackTrace, @"\s[a-zA-Z]:\\"))
                         {
@@ -149,7 +146,7 @@ namespace commonsegregaton
                 sqlTxt = "select entities_fld_firmnumber from tblentities";
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(sqlTxt, loLdcommon.gcConn);
-                int iReturn = loLdcommon.moDataadapter.Fill(dtEntFirmnumber);
+                loLdcommon.moDataadapter.Fill(dtEntFirmnumber);
 
                 DataTable dtresultMF = dtEntFirmnumber.Clone();
                 DataTable dtresultMC = dtEntFirmnumber.Clone();
